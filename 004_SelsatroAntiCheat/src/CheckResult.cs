@@ -1,0 +1,11 @@
+/*
+ * Three-way outcome of a check: pass, fail or unknown.
+ */
+namespace Selsatro.AntiCheat;
+
+public enum CheckResult
+{
+    Pass,
+    Fail,
+    Unknown,
+}

@@ -1,0 +1,6 @@
+/*
+ * Verdict states: still checking, clean, blocked, or ended in error.
+ */
+namespace Selsatro.AntiCheat;
+
+public enum VerdictState { Checking, Clean, Blocked, Error }
