@@ -91,8 +91,3 @@ public static partial class Policy
     public static Verdict Decide(IEnumerable<Finding> findings, DateTimeOffset at) =>
         Decide(findings, ServerKind.Public, at);
 }
-
-/// <summary>
-/// The kind of server a check is for; a Mix server applies stricter rules.
-/// </summary>
-public enum ServerKind { Public, Mix }

@@ -3,4 +3,4 @@
  */
 namespace Selsatro.AntiCheat;
 
-public enum VerdictState { Checking, Clean, Blocked, Error }
+public enum VerdictState { Checking, Clean, Blocked, Error, Untrusted }

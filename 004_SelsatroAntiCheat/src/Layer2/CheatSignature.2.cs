@@ -3,7 +3,7 @@
  */
 namespace Selsatro.AntiCheat.Layer2;
 
-public enum SignatureState { Valid, Unsigned, Invalid, Unknown }
+public enum SignatureState { Trusted, Valid, Unsigned, Invalid, ExpiredOrRevoked, Otherwise, Unverified }
 
 public interface IBlindAware { bool Blind { get; } }
 

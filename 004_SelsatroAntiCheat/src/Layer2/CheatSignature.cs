@@ -7,5 +7,5 @@ namespace Selsatro.AntiCheat.Layer2;
 public sealed record CheatSignature(
     string Name,
     IReadOnlyList<string> Phrases,
-    IdentityField Fields,
+    IdentityField Fields = IdentityField.All,
     IReadOnlyList<string>? Sha256 = null);

@@ -31,10 +31,10 @@ public static class GameFileRules
         {
             return false;
         }
-        // Example: client.dll Unsigned gives true, NotTrusted with a Valve signer gives false, and
-        // any state other than Invalid, Unsigned or NotTrusted gives false.
+        // Example: client.dll Unsigned gives true, Otherwise with a Valve signer gives false, and
+        // any state other than Invalid, Unsigned or Otherwise gives false.
         return state == SignatureState.Unsigned
-               || (state == SignatureState.NotTrusted && !signedByValve);
+               || (state == SignatureState.Otherwise && !signedByValve);
     }
 
     /// <summary>Whether the verifier's signer text describes a Valve signature at all.</summary>

@@ -51,10 +51,10 @@ public static class HandleRules
             return true;
         }
 
-        // Requires exactly Valid; a Steam name that fails any part here still reaches the general
+        // Requires a valid signature (Valve is allow-listed, so Trusted counts too); a Steam name that fails any part here still reaches the general
         // signature check below.
         if (SteamNames.Contains(name, StringComparer.OrdinalIgnoreCase)
-            && holder.Signer == SignatureState.Valid
+            && holder.Signer is SignatureState.Valid or SignatureState.Trusted
             && steamDirs.Any(d => Paths.IsUnder(holder.Path, d)))
         {
             return true;

@@ -9,8 +9,6 @@
  */
 namespace Selsatro.AntiCheat.Layer2;
 
-using Selsatro.AntiCheat.Core;
-
 /// <summary>
 /// What one scan of one area noticed.
 /// Offenders are the OS pids the area pointed at.
@@ -217,8 +215,8 @@ public sealed class Layer2Monitor
         {
             findings.Add(new Finding(reason,
                 _lastSeen.TryGetValue(reason, out var seen) && now - seen < _hold
-                    ? CheckResult.Present
-                    : CheckResult.Absent));
+                    ? CheckResult.Bad
+                    : CheckResult.Ok));
         }
 
         var correlated = Policy.Correlated(

@@ -1,5 +1,5 @@
 /*
- * Adds a NotTrusted test that treats the Otherwise and ExpiredOrRevoked signature states alike.
+ * Adds a NotTrusted test that treats unsigned, invalid, expired or revoked and other failed signatures alike.
  */
 namespace Selsatro.AntiCheat.Layer2;
 
@@ -7,5 +7,6 @@ public static class Signatures
 {
     /// All ways a signature can fail to be trusted, grouped.
     public static bool NotTrusted(this SignatureState state) =>
-        state is SignatureState.Otherwise or SignatureState.ExpiredOrRevoked;
+        state is SignatureState.Unsigned or SignatureState.Invalid or SignatureState.ExpiredOrRevoked
+            or SignatureState.Otherwise;
 }
