@@ -50,7 +50,7 @@ public sealed class AntiCheatClient : IAntiCheatClient
     public StatusMessage? Status { get; private set; }
 
     private IEnumerable<Finding> ServerFindings =>
-        server.Select(r => new Finding(r, CheckResult.Bad));
+        server.Select(r => new Finding(r, Selsatro.AntiCheat.CheckResult.Bad));
 
     public void ApplyServer(IReadOnlyList<string> reasons)
     {
@@ -65,18 +65,18 @@ public sealed class AntiCheatClient : IAntiCheatClient
     public bool Installed => installed();
 
     /// <summary>
-    /// Before the first status arrives this gives "starting". After that it gives the Vanilla
+    /// Before the first status arrives this gives "starting". After that it gives the Public
     /// verdict's wire value.
     /// </summary>
     public string Wire => !Installed
         ? "not_installed"
-        : Status is null ? "starting" : For(ServerKind.Vanilla).Wire;
+        : Status is null ? "starting" : For(ServerKind.Public).Wire;
 
     public IReadOnlyList<string> Reasons
     {
         get
         {
-            var v = For(ServerKind.Vanilla);
+            var v = For(ServerKind.Public);
             // Drops server-only reasons again, since For mixed them in. The result holds only what
             // the checker itself reported, and a reason found in both Reasons and Advice shows up
             // twice.
@@ -140,7 +140,7 @@ public sealed class AntiCheatClient : IAntiCheatClient
             // The made-up status always has the same version and findings. Repeated misses
             // therefore pass Same in Take and refresh Status without raising Changed.
             Take(ask ?? new StatusMessage("0.0.0",
-                new[] { new Finding("service_down", CheckResult.Bad) }, null, DateTimeOffset.UtcNow));
+                new[] { new Finding("service_down", Selsatro.AntiCheat.CheckResult.Bad) }, null, DateTimeOffset.UtcNow));
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
@@ -156,8 +156,8 @@ public sealed class AntiCheatClient : IAntiCheatClient
         {
             Status = fresh;
             // This log line uses only the checker's findings. Server reasons are left out.
-            Log.Info(Describe(Policy.Decide(fresh.Findings, ServerKind.Vanilla, fresh.At),
-                Policy.Decide(fresh.Findings, ServerKind.ModdedMix, fresh.At)));
+            Log.Info(Describe(Policy.Decide(fresh.Findings, ServerKind.Public, fresh.At),
+                Policy.Decide(fresh.Findings, ServerKind.Mix, fresh.At)));
             Changed?.Invoke(this, EventArgs.Empty);
         }
         else

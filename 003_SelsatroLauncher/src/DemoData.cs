@@ -65,17 +65,17 @@ public sealed class DemoData : IGameData
                         SteamId64: $"7656119800010{n:0000}", Name: name2,
                         Team: p % 2 == 0 ? 2 : 3, Score: kills * 2 + p % 5,
                         Kills: kills, Deaths: (p * 5 + i) % 19,
-                        PingMs: 20 + (p * 13) % 60);
+                        Ping: 20 + (p * 13) % 60, Avatar: null);
                 })
                 .OrderByDescending(p => p.Score)
                 .ToList();
 
-            // Only a full server that isn't Mix gets two favorites, so the 16/16 public one does
-            // and the 10/10 Mix one doesn't. Ports count up from 27015 by row.
+            // Only a full server that isn't Mix gets two players queued, so the 16/16 public one
+            // does and the 10/10 Mix one doesn't. Ports count up from 27015 by row.
             list.Add(new ServerWithPlayers(
                 new PublicServer(id, name, kind, map, maintenance ? 0 : players, max, !maintenance,
                     Maintenance: maintenance, $"127.0.0.1:{27015 + i}",
-                    FavoriteCount: players >= max && kind != ServerKind.Mix ? 2 : 0),
+                    Queue: players >= max && kind != ServerKind.Mix ? 2 : 0),
                 board));
         }
         return list;
@@ -102,7 +102,7 @@ public sealed class DemoData : IGameData
             return Task.FromResult(new ApiResult<ServerDetail>(null, System.Net.HttpStatusCode.NotFound, "not_found"));
 
         var ranks = Names.Take(5).Select((name, i) =>
-            new TopRank(i + 1, $"765611980001000{i}", name, 48000 - i * 6100)).ToList();
+            new TopRank(i + 1, $"765611980001000{i}", name, 48000 - i * 6100, null)).ToList();
         var bans = new List<RecentBan>
         {
             new("Cheater99", "وال\u200Cهک", DateTimeOffset.UtcNow.AddHours(-5), null, "Ban"),
@@ -123,11 +123,11 @@ public sealed class DemoData : IGameData
     public Task<ApiResult<HomeData>> HomeAsync(CancellationToken ct)
     {
         // Maintenance servers report 0 players, so live is 14+16+9+10+3+12+0 = 64 against a
-        // capacity of 108; the fixed Online 6 of Total 7 matches the one server in maintenance.
+        // capacity of 108; the fixed 6 online of 7 matches the one server in maintenance.
         var live = Servers.Sum(s => s.Server.Players);
         var cap = Servers.Sum(s => s.Server.MaxPlayers ?? 0);
         return Task.FromResult(Ok(new HomeData(
-            new HomeStatus(live, cap, Online: 6, Total: 7, BansToday: 18420, PatternsBlocked: 940, RoundResetSeconds: 23))));
+            new HomeStatus(live, cap, ServersOnline: 6, ServersTotal: 7, Accounts: 18420, PremiumPlayers: 940, BansThisWeek: 23))));
     }
 
     public static readonly PlayerProfile Profile = new(
@@ -137,10 +137,10 @@ public sealed class DemoData : IGameData
         Enumerable.Range(0, 30).Select(i =>
         {
             // i = 29 is today and i = 0 is 29 days back; every fourth day (i = 0, 4, ... 28) shows
-            // no play, and i = 1 gives 200 + 37 = 237 hours.
+            // no play, and i = 1 gives 200 + 37 = 237 XP.
             var day = DateTime.Today.AddDays(i - 29);
             return new DayPoint(day.ToString("yyyy-MM-dd"),
-                HoursPlayed: i % 4 == 0 ? 0 : 200 + (i * 37) % 450,
+                Xp: i % 4 == 0 ? 0 : 200 + (i * 37) % 450,
                 Kills: 10 + i % 15,
                 Deaths: 8 + i % 9);
         }).ToList(),

@@ -15,14 +15,14 @@ public interface IGameData
     /// <summary>
     /// All joinable servers, each paired with its players.
     /// </summary>
-    Task<ApiResult<IReadOnlyList<ServerWithPlayers>>> ServersAsync(CancellationToken ct);
+    Task<ApiResult<IReadOnlyList<ServerWithPlayers>>> ServersAsync(CancellationToken ct = default);
 
     /// <summary>One server, with its details.</summary>
-    Task<ApiResult<ServerDetail>> ServerAsync(Guid id, CancellationToken ct);
+    Task<ApiResult<ServerDetail>> ServerAsync(Guid id, CancellationToken ct = default);
 
     /// <summary>The home page's data.</summary>
-    Task<ApiResult<HomeData>> HomeAsync(CancellationToken ct);
+    Task<ApiResult<HomeData>> HomeAsync(CancellationToken ct = default);
 
     /// <summary>A player's public card.</summary>
-    Task<ApiResult<PlayerProfile>> ProfileAsync(string steamId64, CancellationToken ct);
+    Task<ApiResult<PlayerProfile>> ProfileAsync(string steamId64, CancellationToken ct = default);
 }

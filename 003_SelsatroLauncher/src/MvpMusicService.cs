@@ -78,7 +78,7 @@ public sealed partial class MvpMusicService
     {
         // While the cursor is negative the request asks from 0. A failed or empty reply leaves the
         // cursor as it was.
-        var r = await _api.GetAsync<MvpEventsReply>($"/api/launcher/mvp?after={Math.Max(_seen, 0)}", ct, sign: true);
+        var r = await _api.GetAsync<MvpEventsReply>($"/api/launcher/mvp?after={Math.Max(_seen, 0)}", ct, auth: true);
         if (!r.Ok || r.Value is null) return;
 
         // The first answer is only a baseline. Without one, turning the setting on would play

@@ -111,7 +111,7 @@ public sealed class SignatureFeedService
     /// than what is already there and signed. False on a network failure or
     /// a bad signature — the old list stays (FR-02).
     /// </summary>
-    public async Task<bool> RefreshAsync(CancellationToken ct)
+    public async Task<bool> RefreshAsync(CancellationToken ct = default)
     {
         var json = await _api.GetBytesAsync($"/launcher/{_channel}/signatures.json", ct);
         var sig = await _api.GetBytesAsync($"/launcher/{_channel}/signatures.sig", ct);

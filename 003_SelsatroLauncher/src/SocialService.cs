@@ -1,5 +1,5 @@
 /*
- * Maps each friends, chat and notification action onto exactly one ApiClient request with needAuth
+ * Maps each friends, chat and notification action onto exactly one ApiClient request with auth
  * set, and hands back the ApiResult as it came. Ids go into the route and optional values into the
  * query. SearchAsync trims and escapes the text, so " ann b " is sent as q=ann%20b, and
  * HistoryAsync adds ?before= only when a value is given. Bodies are anonymous objects such as {
@@ -23,7 +23,7 @@ public sealed class SocialService
     public const int MaxMessage = 500;
 
     /// <summary>
-    /// The client is the only state; every call passes needAuth: true so the request goes out with
+    /// The client is the only state; every call passes auth: true so the request goes out with
     /// the account's credentials.
     /// </summary>
     private readonly ApiClient _api;
@@ -37,15 +37,15 @@ public sealed class SocialService
 
     /// <summary>Friends together with their presence (FR-26).</summary>
     public Task<ApiResult<FriendsView>> FriendsAsync(CancellationToken ct) =>
-        _api.GetAsync<FriendsView>("/api/launcher/friends", ct, needAuth: true);
+        _api.GetAsync<FriendsView>("/api/launcher/friends", ct, auth: true);
 
     /// <summary>Counters for the header (FR-26-h).</summary>
-    public Task<ApiResult<FriendSummary>> SummaryAsync(CancellationToken ct) =>
-        _api.GetAsync<FriendSummary>("/api/launcher/friends/summary", ct, needAuth: true);
+    public Task<ApiResult<FriendSummary>> SummaryAsync(CancellationToken ct = default) =>
+        _api.GetAsync<FriendSummary>("/api/launcher/friends/summary", ct, auth: true);
 
     /// <summary>Who they might be (FR-26-d / FR-26-e).</summary>
     public Task<ApiResult<List<SearchHit>>> SearchAsync(string query, CancellationToken ct) =>
-        _api.GetAsync<List<SearchHit>>("/api/launcher/friends/search?q=" + Uri.EscapeDataString(query.Trim()), ct, needAuth: true);
+        _api.GetAsync<List<SearchHit>>("/api/launcher/friends/search?q=" + Uri.EscapeDataString(query.Trim()), ct, auth: true);
 
     /// <summary>
     /// A request for an account or a steam64. <c>Sent</c> means it lands in
@@ -53,57 +53,57 @@ public sealed class SocialService
     /// </summary>
     public Task<ApiResult<RequestResult>> RequestAsync(Guid? accountId, string? steamId64,
         CancellationToken ct) =>
-        _api.PostAsync<RequestResult>("/api/launcher/friends/requests", new { accountId, steamId64 }, ct, needAuth: true);
+        _api.PostAsync<RequestResult>("/api/launcher/friends/requests", new { accountId, steamId64 }, ct, auth: true);
 
     /// <summary>
     /// Accepting is a POST with a null body; the id travels only in the route.
     /// </summary>
     public Task<ApiResult<Empty>> AcceptAsync(Guid id, CancellationToken ct) =>
-        _api.PostAsync<Empty>($"/api/launcher/friends/{id}/accept", null, ct, needAuth: true);
+        _api.PostAsync<Empty>($"/api/launcher/friends/{id}/accept", null, ct, auth: true);
 
     /// <summary>
     /// Removing is a DELETE on the same friend route, and its answer is read as Empty.
     /// </summary>
     public Task<ApiResult<Empty>> RemoveAsync(Guid id, CancellationToken ct) =>
-        _api.DeleteAsync<Empty>($"/api/launcher/friends/{id}", ct, needAuth: true);
+        _api.DeleteAsync<Empty>($"/api/launcher/friends/{id}", ct, auth: true);
 
     // ---- chat ---------------------------------------------------------
 
     /// <summary>A page of the conversation; a null <paramref name="before"/> is its end (FR-26-b / FR-26-c).</summary>
     public Task<ApiResult<ChatHistory>> HistoryAsync(Guid friend, long? before, CancellationToken ct) =>
         _api.GetAsync<ChatHistory>($"/api/launcher/chat/{friend}" +
-            (before is { } b ? $"?before={b}" : ""), ct, needAuth: true);
+            (before is { } b ? $"?before={b}" : ""), ct, auth: true);
 
     /// <summary>Exactly one message out; a failure is left as the launcher saw it (FR-26-f).</summary>
     public Task<ApiResult<ChatMessage>> SendAsync(Guid friend, string body, CancellationToken ct) =>
         _api.PostAsync<ChatMessage>($"/api/launcher/chat/{friend}",
-            new { body }, ct, needAuth: true);
+            new { body }, ct, auth: true);
 
     /// <summary>A "join me" to one friend: the button of FR-26-f.</summary>
     public Task<ApiResult<ChatMessage>> InviteAsync(Guid friend, Guid serverId, CancellationToken ct) =>
         _api.PostAsync<ChatMessage>($"/api/launcher/chat/{friend}/invite",
-            new { serverId }, ct, needAuth: true);
+            new { serverId }, ct, auth: true);
 
     /// <summary>Clears the conversation (FR-27).</summary>
     public Task<ApiResult<Empty>> ClearAsync(Guid friend, CancellationToken ct) =>
-        _api.DeleteAsync<Empty>($"/api/launcher/chat/{friend}", ct, needAuth: true);
+        _api.DeleteAsync<Empty>($"/api/launcher/chat/{friend}", ct, auth: true);
 
     /// <summary>Everything up to now is read (FR-26-c).</summary>
     public Task<ApiResult<Empty>> ReadAsync(Guid friend, CancellationToken ct) =>
-        _api.PostAsync<Empty>($"/api/launcher/chat/{friend}/read", null, ct, needAuth: true);
+        _api.PostAsync<Empty>($"/api/launcher/chat/{friend}/read", null, ct, auth: true);
 
     // ---- notifications ------------------------------------------------
 
     /// <summary>Everything that came, and what is still waiting for an answer (FR-26).</summary>
-    public Task<ApiResult<NoticeList>> NoticesAsync(CancellationToken ct) =>
-        _api.GetAsync<NoticeList>("/api/launcher/notifications", ct, needAuth: true);
+    public Task<ApiResult<NoticeList>> NoticesAsync(CancellationToken ct = default) =>
+        _api.GetAsync<NoticeList>("/api/launcher/notifications", ct, auth: true);
 
     /// <summary>Counters for the marker on the header (FR-26-h).</summary>
-    public Task<ApiResult<NoticeSummary>> NoticeSummaryAsync(CancellationToken ct) =>
-        _api.GetAsync<NoticeSummary>("/api/launcher/notifications/summary", ct, needAuth: true);
+    public Task<ApiResult<NoticeSummary>> NoticeSummaryAsync(CancellationToken ct = default) =>
+        _api.GetAsync<NoticeSummary>("/api/launcher/notifications/summary", ct, auth: true);
 
-    /// <summary>Marks what has just been seen (FR-26).</summary>
-    public Task<ApiResult<Empty>> NoticesReadAsync(IReadOnlyList<Guid> ids, CancellationToken ct) =>
+    /// <summary>Marks what has just been seen (FR-26); null ids mark them all.</summary>
+    public Task<ApiResult<Empty>> NoticesReadAsync(IReadOnlyList<Guid>? ids, CancellationToken ct = default) =>
         _api.PostAsync<Empty>("/api/launcher/notifications/read",
-            new { ids }, ct, needAuth: true);
+            new { ids }, ct, auth: true);
 }

@@ -132,7 +132,7 @@ public sealed class Troubleshooter
     /// DNS -> the site's health -> each server over A2S -> the line to the
     /// nearest one -> Steam -> the game's readiness -> our clock.
     /// </summary>
-    public async Task<IReadOnlyList<CheckResult>> RunAsync(Action<CheckResult> report, CancellationToken ct)
+    public async Task<IReadOnlyList<CheckResult>> RunAsync(Action<CheckResult> report, CancellationToken ct = default)
     {
         var all = new List<CheckResult>();
         // Every row goes through here, so the returned list and the callback always see the same

@@ -60,7 +60,7 @@ public sealed class UpdateService
     /// <c>None</c>; a bad signature and a half-downloaded update leave it
     /// at <c>Failed</c>.
     /// </summary>
-    public async Task<UpdateState> CheckAsync(CancellationToken ct)
+    public async Task<UpdateState> CheckAsync(CancellationToken ct = default)
     {
         Set(UpdateState.Checking);
         var manifest = await _api.GetBytesAsync($"/launcher/{_channel}/manifest.json", ct);

@@ -38,7 +38,7 @@ public sealed record TokenPair(
 
 /// <summary>Данные профиля.</summary>
 public sealed record PlayerProfile(
-    string SteamId64, string Name, string Avatar,
+    string SteamId64, string Name, string? Avatar,
     RankView? Rank, ProfileStats? Stats,
     IReadOnlyList<DayPoint> History,
     IReadOnlyList<MapStat> Maps,

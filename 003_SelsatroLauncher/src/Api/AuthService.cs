@@ -51,7 +51,7 @@ public sealed class AuthService {
     }
 
     /// <summary>Tries the saved session, quietly refreshing if the access half has lapsed.</summary>
-    public async Task<(bool ready, bool offline)> ResumeAsync(CancellationToken ct) {
+    public async Task<(bool ready, bool offline)> ResumeAsync(CancellationToken ct = default) {
         // Outcomes are (true, false) when fully online, (true, true) when the site is unreachable
         // but a cached profile exists, and (false, false) otherwise.
         _refresh = TokenStore.Load();
@@ -100,7 +100,7 @@ public sealed class AuthService {
                                                      CancellationToken      ct) {
         var start = await _api.PostAsync<LinkStart>("/api/launcher/link/start",
                                                     new { deviceName = DeviceName(), version = _version },
-                                                    ct, authed: false);
+                                                    ct, auth: false);
         if (!start.Ok) {
             return start.Offline ? SignInResult.Offline : SignInResult.Failed;
         }
@@ -124,7 +124,7 @@ public sealed class AuthService {
             }
 
             var poll = await _api.PostAsync<System.Text.Json.JsonElement>(
-                "/api/launcher/link/poll", new { pollToken = link.PollToken }, ct, authed: false);
+                "/api/launcher/link/poll", new { pollToken = link.PollToken }, ct, auth: false);
 
             // 202 means not approved yet. 429 adds 2 seconds each time, so 2s becomes 4s, then 6s.
             // 410 ends the attempt, as Denied only when the error is exactly "denied" and as
@@ -152,13 +152,13 @@ public sealed class AuthService {
     }
 
     /// <summary>Swaps the refresh token for a fresh pair. Returns the new access token.</summary>
-    public async Task<string?> RefreshAsync(CancellationToken ct) {
+    public async Task<string?> RefreshAsync(CancellationToken ct = default) {
         if (_refresh is null) {
             return null;
         }
 
         var result = await _api.PostAsync<TokenPair>("/api/launcher/token/refresh",
-                                                     new { refreshToken = _refresh }, ct, authed: false);
+                                                     new { refreshToken = _refresh }, ct, auth: false);
         if (result.Ok) {
             Keep(result.Value!);
             return result.Value!.AccessToken;
@@ -173,11 +173,11 @@ public sealed class AuthService {
         return null;
     }
 
-    public async Task SignOutAsync(CancellationToken ct) {
+    public async Task SignOutAsync(CancellationToken ct = default) {
         // Without an access token there's nothing for the authed logout call to end; the local
         // session is dropped either way, whatever the logout answer.
         if (_api.AccessToken is not null) {
-            await _api.PostAsync<Empty>("/api/launcher/logout", null, ct, authed: true);
+            await _api.PostAsync<Empty>("/api/launcher/logout", null, ct, auth: true);
         }
         Forget();
     }
@@ -202,7 +202,7 @@ public sealed class AuthService {
     }
 
     private async Task<bool> LoadAccountAsync(CancellationToken ct) {
-        var me = await _api.GetAsync<LauncherMe>("/api/launcher/me", ct, authed: true);
+        var me = await _api.GetAsync<LauncherMe>("/api/launcher/me", ct, auth: true);
         if (!me.Ok) {
             return false;
         }

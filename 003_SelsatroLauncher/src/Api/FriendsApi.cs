@@ -2,7 +2,6 @@
  * Immutable records for people, presence and friendships, where FriendView and RequestView both
  * embed a PersonView.
  */
-using Selsatro.Launcher.Core;
 
 namespace Selsatro.Launcher.Api;
 

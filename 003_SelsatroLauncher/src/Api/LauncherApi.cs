@@ -3,7 +3,6 @@
  */
 using System.Net.Http.Json;
 using System.Text.Json.Serialization;
-using Selsatro.Launcher.Core;
 
 namespace Selsatro.Launcher.Api;
 

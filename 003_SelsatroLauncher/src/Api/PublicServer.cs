@@ -18,7 +18,7 @@ public sealed record PublicServer(
     bool Online,
     bool Maintenance,
     string Address,   // "ip:port"
-    int Queue
+    int Queue = 0
 ) {
     /// <summary>
     /// Full needs a positive MaxPlayers: 32 of 32 is full, while an unknown or zero maximum is

@@ -16,13 +16,13 @@ public sealed record ScoreboardPlayer(
     int Kills,
     int Deaths,
     int Ping,
-    string Avatar);
+    string? Avatar);
 
 public sealed record ServerWithPlayers(
     PublicServer Server,
     IReadOnlyList<ScoreboardPlayer> Players);
 
-public sealed record TopRank(int Position, string SteamId64, string Name, long Xp, string Avatar);
+public sealed record TopRank(int Position, string SteamId64, string Name, long Xp, string? Avatar);
 
 /// <summary>
 /// ExpiresAt is nullable, so a ban can carry no expiry time, unlike CreatedAt.

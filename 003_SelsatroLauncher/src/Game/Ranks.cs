@@ -6,7 +6,6 @@
  * must keep the same length and order, or an index taken from one reads the wrong entry in
  * another.
  */
-using Selsatro.Launcher.Platform;
 
 namespace Selsatro.Launcher.Game;
 

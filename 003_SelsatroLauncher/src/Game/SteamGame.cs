@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Security;
 using Microsoft.Win32;
 using Selsatro.Launcher.Api;
-using Selsatro.Launcher.Platform;
 
 namespace Selsatro.Launcher.Game;
 

@@ -105,7 +105,7 @@ public sealed class PingBook
     /// measured at a time.
     /// </summary>
     public async Task MeasureAsync(
-        IEnumerable<(Guid id, string host, int port)> servers, CancellationToken ct)
+        IEnumerable<(Guid id, string host, int port)> servers, CancellationToken ct = default)
     {
         // Every server's task starts at once; the semaphore lets eight run their queries while the
         // rest wait.

@@ -1,4 +1,0 @@
-namespace Selsatro.Launcher;
-
-/// <summary>Where the launcher's own update stands.</summary>
-public enum UpdateState { None, Checking, Downloading, Ready, Failed }
