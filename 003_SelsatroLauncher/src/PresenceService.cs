@@ -67,7 +67,7 @@ public sealed class PresenceService
                 acReasons = _antiCheat.Reasons,
                 acVersion = _antiCheat.Status?.Version,
                 acHwid = _antiCheat.Status?.Hwid,
-            }, ct);
+            }, ct, auth: true);
         // The time is recorded before success is checked, so failed attempts also count toward the
         // minimum gap.
         _lastBeat = DateTimeOffset.UtcNow;
@@ -91,7 +91,7 @@ public sealed class PresenceService
             // Shutdown waits at most 2.5 seconds for this call, and a timeout or network error is
             // ignored.
             using var t = new CancellationTokenSource(TimeSpan.FromSeconds(2.5));
-            await _api.PostAsync<Empty>("/api/launcher/bye", null, t.Token);
+            await _api.PostAsync<Empty>("/api/launcher/bye", null, t.Token, auth: true);
         }
         catch (Exception e) when (e is OperationCanceledException or HttpRequestException)
         {

@@ -34,7 +34,7 @@ public static class UpdateRunner
     public static int Run(string[] args)
     {
         // args[1] must be a process id, and args[2] and args[3] must be existing directories: the
-        // install and the new files. args[0] is not read. Any mismatch returns 2 before a file is
+        // new files and the install. args[0] is not read. Any mismatch returns 2 before a file is
         // touched.
         if (args.Length != 4 || !int.TryParse(args[1], out var pid)
             || !Directory.Exists(args[2]) || !Directory.Exists(args[3]))
@@ -47,10 +47,9 @@ public static class UpdateRunner
         // just turns the ones that arrived as relative text into the absolute form that
         // Path.Combine and the rollback rely on. That comes out identical for either, so
         // the copy logged here and the one inside UpdateInstall never disagree.
-        var installFull = Path.GetFullPath(args[2]);
-        var newFull = Path.GetFullPath(args[3]);
-        var oldDir = installFull;
-        Log.Info($"update: {oldDir} -> {newFull}");
+        var updateFull = Path.GetFullPath(args[2]);
+        var installFull = Path.GetFullPath(args[3]);
+        Log.Info($"update: {updateFull} -> {installFull}");
 
         // Wait for the real launcher to let go of its files.
         try
@@ -69,13 +68,13 @@ public static class UpdateRunner
             // Already gone, which is the normal case once it has asked us to run.
         }
 
-        var install = new UpdateInstall(oldDir, newFull);
+        var install = new UpdateInstall(updateFull, installFull);
         if (install.Files.Count == 0 || !install.Apply())
         {
             // Nothing was changed, so relaunching replaces nothing but looks no different to the
             // player. Relaunching at all matters because this is how the old launcher gets
             // closed for an update, and without it the player is left with nothing running.
-            Start(newFull, "");
+            Start(installFull, "");
             return 4;
         }
 
@@ -87,12 +86,12 @@ public static class UpdateRunner
             // the .wait file exists before the child does.
             File.Delete(StartedMark);
             File.WriteAllText(StartedMark + ".wait", "");
-            child = Start(newFull, "--updated");
+            child = Start(installFull, "--updated");
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             Log.Warn("update: the start marker could not be written, starting the new launcher without waiting", e);
-            Start(newFull, "--updated");
+            Start(installFull, "--updated");
             return 6;
         }
 
@@ -125,7 +124,7 @@ public static class UpdateRunner
         }
         catch (InvalidOperationException) { }
         install.Rollback();
-        Start(newFull, "");
+        Start(installFull, "");
         return 5;
     }
 

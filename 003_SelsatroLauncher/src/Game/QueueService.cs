@@ -130,9 +130,9 @@ public sealed class QueueService
                         if (HasRoom(await query(host, port, ct)))
                         {
                             Set(QueueState.Connecting);
-                            // Connecting is raised before connect runs, and again by Finish on
+                            // Connecting is raised before connect runs, and Connected by Finish on
                             // success; a false from connect ends the watch as Cancelled.
-                            Finish(connect(server) ? QueueState.Connecting : QueueState.Cancelled);
+                            Finish(connect(server) ? QueueState.Connected : QueueState.Cancelled);
                             return;
                         }
                     }
