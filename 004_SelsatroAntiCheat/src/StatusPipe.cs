@@ -1,7 +1,8 @@
 /*
  * The status question between launcher and checker: a current-user named pipe, one UTF-8 JSON
  * line each way. The launcher sends the time it asks at; the checker answers with its latest
- * StatusMessage, or closes the pipe while it has none yet.
+ * StatusMessage, or closes the pipe while it has none yet. An answer older than MaxAge counts as
+ * none, since the checker's rounds have stopped.
  */
 using System.IO.Pipes;
 using System.Text;
@@ -19,9 +20,15 @@ public static class StatusPipe
         Converters = { new JsonStringEnumConverter() },
     };
 
-    private sealed record Question(DateTimeOffset At);
+    /// <summary>A status whose At is further behind the question than this is stale.</summary>
+    public static readonly TimeSpan MaxAge = TimeSpan.FromSeconds(30);
 
-    /// <summary>The checker's status, or null when nobody answers within the timeout.</summary>
+    private sealed record Question(string Ask, DateTimeOffset At);
+
+    /// <summary>
+    /// The checker's status, or null when nobody answers within the timeout, or the answer is
+    /// unreadable or stale. Throws only when <paramref name="ct"/> is cancelled.
+    /// </summary>
     public static async Task<StatusMessage?> AskAsync(DateTimeOffset now, CancellationToken ct, int timeoutMs)
     {
         using var time = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -31,9 +38,10 @@ public static class StatusPipe
             await using var pipe = new NamedPipeClientStream(".", Name, PipeDirection.InOut,
                 PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
             await pipe.ConnectAsync(time.Token);
-            await WriteLineAsync(pipe, JsonSerializer.Serialize(new Question(now), Json), time.Token);
+            await WriteLineAsync(pipe, JsonSerializer.Serialize(new Question("status", now), Json), time.Token);
             var line = await ReadLineAsync(pipe, time.Token);
-            return line is null ? null : JsonSerializer.Deserialize<StatusMessage>(line, Json);
+            var status = line is null ? null : JsonSerializer.Deserialize<StatusMessage>(line, Json);
+            return status is not null && now - status.At <= MaxAge ? status : null;
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {

@@ -29,7 +29,7 @@ public static class HandleRules
     /// under System32, a validly signed Steam executable in a Steam directory, or any
     /// process with a trusted signature.
     /// </summary>
-    public static bool IsTrusted(Holder holder, IReadOnlySet<int> ownPids, string windowsDir, IReadOnlyList<string> steamDirs)
+    public static bool IsTrusted(Holder holder, IReadOnlySet<int> ownPids, string? windowsDir, IReadOnlyList<string> steamDirs)
     {
         // Pids 0 through 4 and the guard's own pids are trusted without further checks.
         if (holder.Pid <= 4 || ownPids.Contains(holder.Pid))
@@ -45,8 +45,9 @@ public static class HandleRules
 
         var name = Path.GetFileName(holder.Path);
         // Both the name and a location under System32 of the given Windows directory are required;
-        // a same-named file elsewhere falls through to the later checks.
-        if (SystemNames.Contains(name, StringComparer.OrdinalIgnoreCase) && Paths.IsUnder(holder.Path, Path.Combine(windowsDir, "System32")))
+        // a same-named file elsewhere, or with no Windows directory known, falls through to the later checks.
+        if (SystemNames.Contains(name, StringComparer.OrdinalIgnoreCase) && windowsDir is not null
+            && Paths.IsUnder(holder.Path, Path.Combine(windowsDir, "System32")))
         {
             return true;
         }
