@@ -34,9 +34,8 @@ _ = Every(settings.ChurnSeconds, world.Churn);
 _ = Every(settings.MvpSeconds, world.Mvp);
 
 // Every state change under /api carries X-SELSATRO-Request (ApiClient adds it to each non-GET);
-// every /api/launcher call but sign-in, refresh, heartbeat and bye needs a live bearer token.
-string[] open = ["/api/launcher/link/start", "/api/launcher/link/poll", "/api/launcher/token/refresh",
-    "/api/launcher/heartbeat", "/api/launcher/bye"];
+// every /api/launcher call but sign-in and refresh needs a live bearer token.
+string[] open = ["/api/launcher/link/start", "/api/launcher/link/poll", "/api/launcher/token/refresh"];
 app.Use(async (c, next) =>
 {
     var path = c.Request.Path;
@@ -48,7 +47,7 @@ app.Use(async (c, next) =>
     if (path.StartsWithSegments("/api/launcher") && !open.Contains(path.Value, StringComparer.OrdinalIgnoreCase))
     {
         Player? me;
-        lock (world.Gate) me = world.Bearer(c, out _);
+        lock (world.Gate) me = world.Bearer(c);
         if (me is null)
         {
             await Err(401, "unauthorized").ExecuteAsync(c);
@@ -206,21 +205,16 @@ app.MapPost("/link", async (HttpContext c) =>
 
 // ---- presence -------------------------------------------------------------
 
-// The launcher may send these with or without the bearer token; without one nothing is stored.
-api.MapPost("/api/launcher/heartbeat", (BeatBody body, HttpContext c) =>
+api.MapPost("/api/launcher/heartbeat", (Player me, BeatBody body) =>
 {
-    var me = world.Bearer(c, out var sent);
-    if (sent && me is null) return Err(401, "unauthorized");
-    if (me is not null) world.Beat(me, body);
+    world.Beat(me, body);
     string[] reasons = body.AcHwid is { } hwid && settings.BannedHwids.Contains(hwid, StringComparer.OrdinalIgnoreCase) ? ["hwid_banned"] : [];
-    return Results.Ok(new { minVersion = settings.MinVersion, latestVersion = settings.LatestVersion, serverTime = DateTimeOffset.UtcNow, acReasons = reasons });
+    return new { minVersion = settings.MinVersion, latestVersion = settings.LatestVersion, serverTime = DateTimeOffset.UtcNow, acReasons = reasons };
 });
 
-api.MapPost("/api/launcher/bye", (HttpContext c) =>
+api.MapPost("/api/launcher/bye", (Player me) =>
 {
-    var me = world.Bearer(c, out var sent);
-    if (sent && me is null) return Err(401, "unauthorized");
-    if (me is not null) world.Bye(me);
+    world.Bye(me);
     return Results.NoContent();
 });
 

@@ -224,12 +224,12 @@ public sealed class World
 
     // ---- sessions -------------------------------------------------------
 
-    /// <summary>The account behind the bearer token; null when none is sent (sent is then false), or when it is unknown or expired.</summary>
-    public Player? Bearer(HttpContext c, out bool sent)
+    /// <summary>The account behind the request's bearer token; null when none is sent, or it is unknown or expired.</summary>
+    public Player? Bearer(HttpContext c)
     {
         var header = c.Request.Headers.Authorization.ToString();
-        sent = header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase);
-        return sent && ByAccess.TryGetValue(header[7..].Trim(), out var s) && s.AccessEnds > DateTimeOffset.UtcNow ? s.P : null;
+        return header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
+            && ByAccess.TryGetValue(header[7..].Trim(), out var s) && s.AccessEnds > DateTimeOffset.UtcNow ? s.P : null;
     }
 
     /// <summary>A new token pair for the session; the old pair stops working (refresh rotation).</summary>
