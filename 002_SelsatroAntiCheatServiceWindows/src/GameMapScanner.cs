@@ -20,7 +20,7 @@ public sealed class GameMapScanner : ILayer2Scanner
     /// The measurement function defaults to Measure; a null result means no reading and leaves the
     /// baseline untouched.
     /// </summary>
-    private readonly Func<int, GameMapReport> _measure;
+    private readonly Func<int, GameMapReport?> _measure;
     private readonly Action<string> _note;
     private GameMapReport? _last;
     private int _lastGame;
@@ -30,7 +30,7 @@ public sealed class GameMapScanner : ILayer2Scanner
     /// </summary>
     private DateTimeOffset _lastWrite = DateTimeOffset.MinValue;
 
-    public GameMapScanner(Func<int, GameMapReport>? measure = null, Action<string>? note = null)
+    public GameMapScanner(Func<int, GameMapReport?>? measure = null, Action<string>? note = null)
     {
         _measure = measure ?? Measure;
         _note = note ?? CheckerLog.Write;

@@ -8,7 +8,7 @@ namespace Selsatro.AntiCheat.Service.Windows;
 
 public interface IDriverSource
 {
-    IReadOnlyList<string> LoadedFiles();
+    IReadOnlyList<string>? LoadedFiles();
     IReadOnlyList<string> RunningRegistered(IReadOnlyList<string> files);
     bool MacroDeviceExists();
     IReadOnlyList<string> InputFilters();

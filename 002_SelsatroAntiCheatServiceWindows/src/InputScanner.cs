@@ -19,7 +19,7 @@ public sealed class InputScanner(InputWatcher watcher) : ILayer2Scanner
 
         var (mouse, keys) = watcher.Drain(context.GamePid!.Value);
 
-        return SyntheticInputRules.Suspicious(mouse, keys, coverageOk: true)
+        return SyntheticInputRules.Suspicious(mouse, keys, gameInFront: true)
             ? [new Detection("synthetic_input", [])]
             : [];
     }

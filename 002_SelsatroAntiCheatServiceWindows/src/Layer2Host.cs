@@ -42,9 +42,9 @@ public sealed class Layer2Host : IDisposable
         Monitor = new Layer2Monitor(
             scanners,
             closer: closeThings ? new ProcessCloser(ownPids) : new NoCloser(),
-            cs2Pid: GameLocator.Cs2Pid,
-            error: closeThings ? CheckerLog.Failure : null,
-            audit: closeThings ? CheckerLog.Write : null);
+            findGame: GameLocator.Cs2Pid,
+            onFailure: closeThings ? CheckerLog.Failure : null,
+            onNote: closeThings ? CheckerLog.Write : null);
     }
 
     /// <summary>

@@ -17,7 +17,7 @@ public static class MachineId
 {
     public static string? Digest()
     {
-        var parts = new List<string>();
+        var parts = new List<string?>();
 
         // The reads run in a fixed order, and the list keeps that order when it is passed to the
         // digest.
@@ -29,11 +29,11 @@ public static class MachineId
         return Hwid.Digest(parts);
     }
 
-    private static void Add(List<string> parts, Func<string?> read)
+    private static void Add(List<string?> parts, Func<string?> read)
     {
         // Only the four listed exception types are caught; any other exception from a read
         // propagates out of Digest.
-        try { parts.Add(read()!); }
+        try { parts.Add(read()); }
         catch (Exception e) when (e is ManagementException or UnauthorizedAccessException
                                    or System.Security.SecurityException or System.IO.IOException)
         {

@@ -26,9 +26,9 @@ public sealed class MemoryIntegrityScanner : ILayer2Scanner
     private readonly Func<IEnumerable<int>> _windowedPids;
     private readonly Func<int, string?> _pathOf;
     private readonly Func<int, long?> _execWritableBytes;
-    private readonly Func<int, IReadOnlyList<string>> _modulesOf;
+    private readonly Func<int, IReadOnlyList<string>?> _modulesOf;
     private readonly Func<IReadOnlyList<string>> _trustedDirs;
-    private readonly Persistence<int> _seen = new(requiredScans: 2);
+    private readonly Persistence<int> _seen = new(rounds: ThreadRules.ConfirmRounds);
 
     public MemoryIntegrityScanner(
         IReadOnlySet<int> ownPids,
@@ -36,7 +36,7 @@ public sealed class MemoryIntegrityScanner : ILayer2Scanner
         Func<IEnumerable<int>>? windowedPids = null,
         Func<int, string?>? pathOf = null,
         Func<int, long?>? execWritableBytes = null,
-        Func<int, IReadOnlyList<string>>? modulesOf = null,
+        Func<int, IReadOnlyList<string>?>? modulesOf = null,
         Func<IReadOnlyList<string>>? trustedDirs = null)
     {
         _ownPids = ownPids;
@@ -102,17 +102,19 @@ public sealed class MemoryIntegrityScanner : ILayer2Scanner
                 continue;
             }
 
-            // backedByImage is always true here; the path, signature, byte count and JIT flag come
+            // HasWindow is always true here, since every pid comes from the windowed list; the path, signature, byte count and JIT flag come
             // from the reads above, and the trusted list is passed to the rule as well.
             if (LoaderMemoryRules.Suspicious(new LoaderCandidate(
-                path, signature, backedByImage: true, bytes, LoaderMemoryRules.RunsJitCode(modules)), trusted))
+                path, signature, HasWindow: true, bytes, LoaderMemoryRules.RunsJitCode(modules)), trusted))
             {
                 suspects.Add(pid);
             }
         }
 
         // Held through the persistence filter: a process must look like this two scans running before it is reported.
-        return _seen.Observe(suspects).Count == 0 ? [] : [new Detection("unbacked_loader_memory", Array.Empty<int>())];
+        // The confirmed pids are the offenders, so a correlation can close them.
+        var confirmed = _seen.Observe(suspects);
+        return confirmed.Count == 0 ? [] : [new Detection("unbacked_loader_memory", confirmed)];
     }
 
     /// <summary>
@@ -270,10 +272,11 @@ public static class GameFiles
                     SignatureState value = signer(file);
                     string name = Path.GetFileName(file);
 
-                    // A validly signed file counts as the game's own only when its signer is Valve.
-                    bool isValve = value == SignatureState.Valid && GameFileRules.IsValve(subject(file));
+                    // A file whose signature is not trusted counts as the game's own only when its
+                    // signer is Valve.
+                    bool isValve = value == SignatureState.Otherwise && GameFileRules.IsValve(subject(file));
                     // The first file judged tampered ends the whole search with true. The subject
-                    // is read only for files whose signature is already valid, because &&
+                    // is read only for files whose signature came back Otherwise, because &&
                     // short-circuits.
                     if (GameFileRules.Tampered(name, value, isValve))
                     {

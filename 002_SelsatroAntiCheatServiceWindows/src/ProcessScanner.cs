@@ -119,8 +119,8 @@ public sealed partial class ProcessScanner : ILayer2Scanner
         return new ProcessIdentity(
             FileName: Path.GetFileName(path),
             OriginalFilename: version.OriginalFilename,
-            FileDescription: version.FileDescription,
-            ProductName: version.ProductName,
+            Description: version.FileDescription,
+            Product: version.ProductName,
             WindowText: windowText,
             ValidlySigned: false);
     }

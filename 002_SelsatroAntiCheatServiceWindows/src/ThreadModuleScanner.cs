@@ -21,7 +21,7 @@ public sealed class ThreadModuleScanner : ILayer2Scanner, IBlindAware
 {
     private readonly Func<int, IReadOnlyList<(uint Tid, ulong? StartAddress)>> _threads;
     private readonly Func<int, IReadOnlyList<ModuleRange>> _modules;
-    private readonly Persistence<uint> _seen = new(requiredScans: 2);
+    private readonly Persistence<uint> _seen = new(rounds: ThreadRules.ConfirmRounds);
 
     public ThreadModuleScanner(Func<int, IReadOnlyList<(uint Tid, ulong? StartAddress)>>? threads = null, Func<int, IReadOnlyList<ModuleRange>>? modules = null)
     {
