@@ -13,9 +13,11 @@ namespace Selsatro.AntiCheat.Service.Windows;
 /// Closes a denylisted process — gated by <see cref="KillGuard"/>: never the game, never the AC, and never system/protected
 /// code even on a stale pid.
 /// </summary>
-public sealed class ProcessCloser(IReadOnlySet<int> ownPids, Func<int, string?>? pathOf = null) : IProcessCloser
+public sealed class ProcessCloser(IReadOnlySet<int> ownPids, Func<int, string?>? pathOf = null,
+    Func<IReadOnlyList<string>>? protectedDirs = null) : IProcessCloser
 {
     private readonly Func<int, string?> _pathOf = pathOf ?? Win32.ProcessPath;
+    private readonly Func<IReadOnlyList<string>> _protectedDirs = protectedDirs ?? SystemFolders.Protected;
 
     private IReadOnlySet<int> _ownPids = ownPids;
 
@@ -23,7 +25,7 @@ public sealed class ProcessCloser(IReadOnlySet<int> ownPids, Func<int, string?>?
     {
         // The path is looked up at close time, so the guard judges whatever process holds the pid
         // right now.
-        if (!KillGuard.MayClose(pid, _pathOf(pid), _ownPids, SystemFolders.Windows, SystemFolders.Protected()))
+        if (!KillGuard.MayClose(pid, _pathOf(pid), _ownPids, SystemFolders.Windows, _protectedDirs()))
             return false;
         try
         {
