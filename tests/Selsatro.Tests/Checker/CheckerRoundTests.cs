@@ -26,7 +26,7 @@ public class CheckerRoundTests
             VirtualMachine = false, GameFilesTampered = false, WindowsVersion = Version.Parse(windows),
         };
         var monitor = new Layer2Monitor([new Sees(new Detection("cheat_tool_open", [1234]))], new NoCloser(), () => null, () => at);
-        var checker = new AntiCheat.Service.Windows.Checker(facts, monitor, "hwid", "1.2.3", () => at);
+        var checker = new Selsatro.AntiCheat.Service.Windows.Checker(facts, monitor, "hwid", "1.2.3", () => at);
         Assert.Null(checker.Current);
 
         var status = checker.Round();
@@ -46,6 +46,6 @@ public class CheckerRoundTests
         using var self = Process.GetCurrentProcess();
         var pid = pidReused ? self.Id : int.MaxValue;
         var started = self.StartTime.ToUniversalTime().AddMinutes(-5);
-        Assert.Equal(1, AntiCheat.Service.Windows.Checker.Run(pid, started, () => throw new InvalidOperationException()));
+        Assert.Equal(1, Selsatro.AntiCheat.Service.Windows.Checker.Run(pid, started, () => throw new InvalidOperationException()));
     }
 }
