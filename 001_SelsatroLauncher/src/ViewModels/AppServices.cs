@@ -19,19 +19,19 @@ namespace Selsatro.Launcher.ViewModels
     public sealed class AppServices
     {
         /// <summary>
-        /// Data is required; the other services default to null and must be supplied by whoever
-        /// builds this object.
+        /// Data is required; the other services stay null in demo mode (and Updates and Signatures
+        /// without an update key), which the view models check for.
         /// </summary>
         public required IGameData Data { get; init; }
         public QueueService Queue { get; } = new();
-        public Api.ApiClient Api { get; init; } = null!;
-        public Api.AuthService Auth { get; init; } = null!;
-        public PresenceService Presence { get; init; } = null!;
-        public UpdateService Updates { get; init; } = null!;
-        public SocialService Social { get; init; } = null!;
-        public MvpMusicService Mvp { get; init; } = null!;
-        public NewsService News { get; init; } = null!;
-        public SignatureFeedService Signatures { get; init; } = null!;
+        public Api.ApiClient? Api { get; init; }
+        public Api.AuthService? Auth { get; init; }
+        public PresenceService? Presence { get; init; }
+        public UpdateService? Updates { get; init; }
+        public SocialService? Social { get; init; }
+        public MvpMusicService? Mvp { get; init; }
+        public NewsService? News { get; init; }
+        public SignatureFeedService? Signatures { get; init; }
         public required Uri Site { get; init; }
         /// <summary>
         /// Replaced as a whole, never edited in place: the window assigns a copy made with a

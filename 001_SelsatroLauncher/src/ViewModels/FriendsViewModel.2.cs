@@ -503,6 +503,9 @@ public sealed partial class FriendsViewModel : ObservableObject
         }
     }
 
+    /// <summary>A message counts as seen once it carries a read time.</summary>
+    private static bool IsSeen(ChatMessage m) => m.ReadAt.HasValue;
+
     private void ConnectInvite(ChatMessage message)
     {
         if (message.Server is { } server)

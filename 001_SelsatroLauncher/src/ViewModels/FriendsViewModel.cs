@@ -46,7 +46,7 @@ public sealed class MessageRow
 
     public ChatMessage Message { get; }
     public bool Mine { get; }
-    public bool IsInvite => Message.Kind == ChatKind.ServerInvite;
+    public bool IsInvite => Message.Kind == ChatKind.Invite;
     public bool Animate { get; init; }
     /// <summary>
     /// Deleted wins over invite: a deleted invite shows only the deleted label, and an invite

@@ -406,18 +406,18 @@ public sealed partial class MainViewModel : ObservableObject
     private void RelabelAntiCheat()
     {
         // The Public verdict drives the banner. The chip picks, in order: not installed, no status
-        // yet, blocked with its first reason, unknown, and otherwise ready.
+        // yet, blocked with its first reason, error, and otherwise ready.
         var ac = S.AntiCheat;
         AcInstalled = ac.Installed;
         var f = ac.For(global::Selsatro.AntiCheat.ServerKind.Public);
-        var c = ac.For(global::Selsatro.AntiCheat.ServerKind.Pug);
+        var c = ac.For(global::Selsatro.AntiCheat.ServerKind.Mix);
         AcBlocks = f.State == global::Selsatro.AntiCheat.VerdictState.Blocked;
         AcIntro = Loc.T(f.State == global::Selsatro.AntiCheat.VerdictState.Blocked ? "Ac.BlockedNeeds" : "Ac.MixNeeds");
         AcChip = Loc.F("Ac.Chip.Prefix", !ac.Installed ? Loc.T("Ac.State.not_installed") : ac.Status is null ? Loc.T("Ac.State.starting")
             : f.State == global::Selsatro.AntiCheat.VerdictState.Blocked ? Loc.T("Ac.Reason." + f.Reasons[0])
-            : f.State == global::Selsatro.AntiCheat.VerdictState.Unknown ? Loc.T("Ac.State.error") : Loc.T("Ac.State.ready"));
+            : f.State == global::Selsatro.AntiCheat.VerdictState.Error ? Loc.T("Ac.State.error") : Loc.T("Ac.State.ready"));
         AcFixes.Clear();
-        // Merges the Public reasons, Pug reasons and Public advice without ordinal duplicates, and
+        // Merges the Public reasons, Mix reasons and Public advice without ordinal duplicates, and
         // flags each entry that is a Public blocking reason.
         foreach (var cause in f.Reasons.Concat(c.Reasons).Concat(f.Advice).Distinct(StringComparer.Ordinal))
             AcFixes.Add(new AcFix(Loc.T("Ac.Reason." + cause), Loc.T("Ac.Fix." + cause), f.Reasons.Contains(cause)));
@@ -431,7 +431,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     internal bool AcBlocksKind(ServerKind kind) => S.AntiCheat.For(kind switch
     {
-        ServerKind.Pug => global::Selsatro.AntiCheat.ServerKind.Pug,
+        ServerKind.Mix => global::Selsatro.AntiCheat.ServerKind.Mix,
         ServerKind.Awp => global::Selsatro.AntiCheat.ServerKind.Awp,
         ServerKind.Fun => global::Selsatro.AntiCheat.ServerKind.Fun,
         _ => global::Selsatro.AntiCheat.ServerKind.Public,
@@ -440,7 +440,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>
     /// Runs forever. A newly staged update is announced once, guarded by UpdateReady. After each
     /// pass it sleeps until a heartbeat releases _updatePoke or the wait times out: 5 minutes while
-    /// the service reports Busy, otherwise UpdateService.Every.
+    /// the service reports Downloading, otherwise UpdateService.Every.
     /// </summary>
     private async Task CheckUpdatesAsync(UpdateService updates)
     {
@@ -448,7 +448,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             try
             {
-                if (await updates.CheckAsync() == UpdateState.Staged && !UpdateReady)
+                if (await updates.CheckAsync() == UpdateState.Ready && !UpdateReady)
                 {
                     UpdateReady = true;
                     AnnounceUpdate(updates.Manifest);
@@ -465,7 +465,7 @@ public sealed partial class MainViewModel : ObservableObject
             // downloads, installs on its next exit and comes back
             if (Mode == AppMode.Blocked && UpdateReady && !GameRunning)
                 InstallUpdateCommand.Execute(null);
-            await _updatePoke.WaitAsync(updates.State == UpdateState.Busy ? TimeSpan.FromMinutes(5) : UpdateService.Every);
+            await _updatePoke.WaitAsync(updates.State == UpdateState.Downloading ? TimeSpan.FromMinutes(5) : UpdateService.Every);
         }
     }
 
@@ -698,9 +698,9 @@ public sealed partial class MainViewModel : ObservableObject
             Favorites.Add(row);
 
         // Cards are created once, in this fixed order, and reused after that. Each gets the summed
-        // players, the server count and the map of its fullest server of that kind. Example: Pug
+        // players, the server count and the map of its fullest server of that kind. Example: Mix
         // servers with 7 and 3 players give 10 players, a count of 2 and the first one's map.
-        foreach (var kind in new[] { ServerKind.Public, ServerKind.Pug, ServerKind.Awp, ServerKind.Duel, ServerKind.Fun })
+        foreach (var kind in new[] { ServerKind.Public, ServerKind.Mix, ServerKind.Awp, ServerKind.Duel, ServerKind.Fun })
         {
             var card = Types.FirstOrDefault(t => t.Kind == kind);
             if (card is null)
@@ -934,9 +934,9 @@ public sealed partial class MainViewModel : ObservableObject
 
     internal void Connect(ServerRow row)
     {
-        // Only Ready and Full rows can be joined. The last-played id is saved before the queue
+        // Only Live and Full rows can be joined. The last-played id is saved before the queue
         // branch, so a queued server also counts as last played.
-        if (row.State is not (RowState.Ready or RowState.Full))
+        if (row.State is not (RowState.Live or RowState.Full))
             return;
         if (!S.IsDemo)
         {
@@ -1003,7 +1003,7 @@ public sealed partial class MainViewModel : ObservableObject
         var tab = Tab switch
         {
             "public" => r.Server.Type == ServerKind.Public,
-            "mix" => r.Server.Type == ServerKind.Pug,
+            "mix" => r.Server.Type == ServerKind.Mix,
             "awp" => r.Server.Type == ServerKind.Awp,
             "duel" => r.Server.Type == ServerKind.Duel,
             "fun" => r.Server.Type == ServerKind.Fun,

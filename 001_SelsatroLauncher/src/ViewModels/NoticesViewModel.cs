@@ -163,7 +163,7 @@ public sealed partial class NoticesViewModel : ObservableObject
         {
             var (title, _) = NoticeTexts.For(n);
             // Punishments show as warnings; every other kind shows as success.
-            _main.Toast(title, n.Kind == "Punished" ? ToastKind.Warning : ToastKind.Success);
+            _main.Toast(title, n.Kind == "Punished" ? ToastKind.Bad : ToastKind.Good);
             _main.S.Balloon?.Invoke(Loc.T("App.Title"), title);
         }
     }

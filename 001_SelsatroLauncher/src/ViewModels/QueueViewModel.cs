@@ -71,7 +71,7 @@ public sealed partial class QueueViewModel : ObservableObject
         else
         {
             // Outside demo mode, query stays null when passed to the queue.
-            launch = server => _main.StartGame(server, server.Name, putCodeOnClipboard: false);
+            launch = server => _main.StartGame(server, server.Name, announce: false);
         }
 
         _main.S.Queue.Start(row.Server, launch, query);
@@ -85,7 +85,7 @@ public sealed partial class QueueViewModel : ObservableObject
         // States not listed here only relabel, and the overlay stays open.
         switch (_main.S.Queue.State)
         {
-            case QueueState.Freed:
+            case QueueState.Connected:
                 Finish(); _main.S.Ding();
                 _main.S.Balloon?.Invoke(Loc.T("App.Title"), Loc.T("Queue.Freed"));
                 _main.Toast(Loc.T("Queue.Freed"), ToastKind.Good);
@@ -93,11 +93,11 @@ public sealed partial class QueueViewModel : ObservableObject
             case QueueState.GaveUp:
                 Finish(); _main.Toast(Loc.T("Queue.GaveUp"), ToastKind.Bad);
                 break;
-            case QueueState.Stopped:
+            case QueueState.Cancelled:
                 // No toast – the player knows why they cancelled.
                 Finish();
                 break;
-            case QueueState.ServerMissing:
+            case QueueState.Unreachable:
                 Finish();
                 _main.Toast(Loc.T("Queue.Unreachable"), ToastKind.Bad);
                 break;

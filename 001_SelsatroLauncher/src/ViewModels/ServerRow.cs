@@ -64,11 +64,11 @@ public sealed partial class ServerRow : ObservableObject
         // Fill is the fraction of seats taken, so 30 of 64 gives 0.46875. A null or zero
         // MaxPlayers gives 0 instead of dividing by zero.
         Fill = server.MaxPlayers is > 0 and var max ? (double)server.Players / max : 0;
-        // Maintenance outranks offline, and offline outranks full. A full Dispatch server reads as
+        // Maintenance outranks offline, and offline outranks full. A full Mix server reads as
         // MatchOn rather than Full.
         State = server.Maintenance ? RowState.Maintenance
               : !server.Online ? RowState.Offline
-              : server.Full ? (server.Type == ServerKind.Dispatch ? RowState.MatchOn : RowState.Full)
+              : server.Full ? (server.Type == ServerKind.Mix ? RowState.MatchOn : RowState.Full)
               : RowState.Live;
         AcBlocked = _main.AcBlocksKind(server.Type);
         // This parses as (Live or Full) && !AcBlocked, so only live or full servers that are not

@@ -212,7 +212,7 @@ public sealed partial class SettingsViewModel : ObservableObject
             // A fresh timer replaces the stopped one each time, so only the last movement's timer
             // can tick.
             _previewTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
-            _previewTimer.Tick += (sender, _) =>
+            _previewTimer.Tick += (sender, e) =>
             {
                 ((DispatcherTimer)sender!).Stop();
                 // Reads the volume at tick time, which is the value from the last movement, and

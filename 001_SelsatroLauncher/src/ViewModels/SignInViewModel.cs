@@ -77,17 +77,17 @@ public sealed partial class SignInViewModel : ObservableObject
         Step = SignInStep.Idle;
         switch (result)
         {
-            case SignInResult.Signed:
+            case SignInResult.SignedIn:
                 Notice = "";
                 await _main.EnterAsync();
                 break;
             // A cancelled attempt ends silently, with no notice.
-            case SignInResult.Stopped:
+            case SignInResult.Cancelled:
                 break;
             default:
-                // Failed names the API host that couldn't be reached, falling back to the built-in
+                // Offline names the API host that couldn't be reached, falling back to the built-in
                 // one; any other result looks up its own text by name.
-                Notice = result == SignInResult.Failed
+                Notice = result == SignInResult.Offline
                     ? Loc.F("SignIn.Offline", _main.S.Api?.Base.Authority ?? BuildInfo.Api.Authority)
                     : Loc.T($"SignIn.{result}");
                 break;

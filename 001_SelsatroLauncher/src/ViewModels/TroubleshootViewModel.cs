@@ -46,7 +46,7 @@ public sealed partial class CheckLine : ObservableObject
 			: Loc.T("Check." + key + ".Title");
 		// Grade must be set before calling this, since Fix text is only looked up for Warn or Bad
 		// rows.
-		Fix = Grade is CheckGrade.Warn or CheckGrade.Bad
+		Fix = Grade is CheckGrade.Warn or CheckGrade.Fail
 			? Loc.T("Check." + key + ".Fix")
 			: "";
 	}
@@ -116,14 +116,14 @@ public sealed partial class TroubleshootViewModel : ObservableObject
 	{
 		CheckResult[] steps =
 		[
-			new("dns", CheckGrade.Ok, "12 ms"),
-			new("site", CheckGrade.Ok, "84 ms"),
-			new("server:پابلیک ۱", CheckGrade.Ok, "18 ms"),
+			new("dns", CheckGrade.Pass, "12 ms"),
+			new("site", CheckGrade.Pass, "84 ms"),
+			new("server:پابلیک ۱", CheckGrade.Pass, "18 ms"),
 			new("server:AWP", CheckGrade.Warn, "171 ms"),
-			new("line", CheckGrade.Ok, "loss 0% · jitter 2.1 ms · 19 ms"),
-			new("steam", CheckGrade.Bad, ""),
-			new("game", CheckGrade.Ok, ""),
-			new("clock", CheckGrade.Ok, "+1 s"),
+			new("line", CheckGrade.Pass, "loss 0% · jitter 2.1 ms · 19 ms"),
+			new("steam", CheckGrade.Fail, ""),
+			new("game", CheckGrade.Pass, ""),
+			new("clock", CheckGrade.Pass, "+1 s"),
 		];
 		foreach (var s in steps)
 		{
@@ -137,7 +137,7 @@ public sealed partial class TroubleshootViewModel : ObservableObject
 	public void Relabel()
 	{
 		foreach (var i in Items) i.Relabel();
-		var problems = Items.Count(i => i.Grade is CheckGrade.Warn or CheckGrade.Bad);
+		var problems = Items.Count(i => i.Grade is CheckGrade.Warn or CheckGrade.Fail);
 		AllGood = problems == 0;
 		Summary = !Done ? "" : problems == 0 ? Loc.T("Check.AllGood") : Loc.F("Check.Problems", problems);
 	}

@@ -387,10 +387,10 @@ namespace Selsatro.Launcher.Views
                 await Save(prompt, Path.Combine(folder, $"prompt-{t}.png"));
                 prompt.Close();
 
-                // The mix banner needs a live rotation server.
+                // The mix banner needs a live Mix server.
                 vm.Page = Page.Servers;
-                // With no live rotation server, this shot is skipped.
-                var mix = vm.Servers.FirstOrDefault(r => r.Server.Type == Api.ServerKind.Rotation && r.State == RowState.Live);
+                // With no live Mix server, this shot is skipped.
+                var mix = vm.Servers.FirstOrDefault(r => r.Server.Type == Api.ServerKind.Mix && r.State == RowState.Live);
                 if (mix is not null)
                 {
                     vm.Selected = mix;
