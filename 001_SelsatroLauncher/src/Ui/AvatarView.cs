@@ -17,7 +17,7 @@ public sealed class AvatarView : ContentControl
     public static Func<string?, CancellationToken, Task<byte[]?>>? Loader { get; set; }
 
     public static readonly DependencyProperty UrlProperty = DependencyProperty.Register(nameof(Url), typeof(string),
-        typeof(AvatarView), new PropertyMetadata(null, (d, _) => _ = ((AvatarView)d).LoadAsync()));
+        typeof(AvatarView), new PropertyMetadata(null, (d, e) => _ = ((AvatarView)d).LoadAsync()));
 
     public static readonly DependencyProperty InitialProperty = DependencyProperty.Register(nameof(Initial), typeof(string),
         typeof(AvatarView), new PropertyMetadata("", (d, _) => ((AvatarView)d).ShowInitial()));
