@@ -11,7 +11,7 @@ using Selsatro.Launcher.Api;
 namespace Selsatro.Tests.Core;
 
 [Collection("AppPaths")]
-public sealed class AuthServiceTests : FakeRoot
+public sealed class AuthServiceTests : TempRoot
 {
     const string Start = """{"userCode":"ABCD-1234","verifyUrl":"http://127.0.0.1:5000/link?c=ABCD","pollToken":"p1","interval":1,"expiresIn":600}""";
     const string Tokens = """{"accessToken":"a1","refreshToken":"r1","expiresIn":900,"account":{"displayName":"Ann","steamId64":"7656","avatar":null}}""";

@@ -1,7 +1,6 @@
 /*
  * Stand-ins the core tests talk to: FakeSite answers ApiClient in memory and logs every request,
- * FakeGameServer answers A2S_INFO on a loopback UDP port, with CS2's challenge first, and
- * FakeRoot points AppPaths at a fresh temporary folder for one test.
+ * and FakeGameServer answers A2S_INFO on a loopback UDP port, with CS2's challenge first.
  */
 using System.Diagnostics;
 using System.Net;
@@ -89,14 +88,4 @@ public sealed class FakeGameServer : IDisposable
     }
 
     public void Dispose() { _gone = true; _udp.Dispose(); }
-}
-
-/// <summary>AppPaths under a fresh temporary folder, removed afterwards.</summary>
-public abstract class FakeRoot : IDisposable
-{
-    protected readonly string Root = Directory.CreateTempSubdirectory("selsatro-").FullName;
-
-    protected FakeRoot() => AppPaths.UseRoot(Root);
-
-    public void Dispose() => Directory.Delete(Root, true);
 }

@@ -12,7 +12,7 @@ using ServerKind = Selsatro.AntiCheat.ServerKind;
 namespace Selsatro.Tests.Core;
 
 [Collection("AppPaths")]
-public sealed class PresenceTests : FakeRoot
+public sealed class PresenceTests : TempRoot
 {
     [Fact]
     public async Task Heartbeat_ReplyBlocksOldVersions_WakesUpdates_SetsClockOffset_AndAppliesServerReasons()
