@@ -664,6 +664,7 @@ public sealed partial class MainViewModel : ObservableObject
         foreach (var row in Servers) row.Relabel();
         foreach (var card in Types) card.Relabel();
         Profile.Relabel();
+        Friends.Relabel();
         Detail.Relabel();
         Queue.Relabel();
         Trouble.Relabel();
