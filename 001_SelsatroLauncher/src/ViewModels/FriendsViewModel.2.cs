@@ -283,11 +283,14 @@ public sealed partial class FriendsViewModel : ObservableObject
         }
     }
 
-    partial void OnSelectedChanged(FriendRow? value)
+    partial void OnSelectedChanged(FriendRow? oldValue, FriendRow? newValue)
     {
         // Compares by reference, so only the exact row instance that was selected is marked.
         foreach (var friend in Friends)
-            friend.IsSelected = ReferenceEquals(friend, value);
+            friend.IsSelected = ReferenceEquals(friend, newValue);
+        // A list reload selects the same friend's new row: the open chat and its draft stay.
+        if (oldValue is not null && oldValue.Id == newValue?.Id)
+            return;
         Messages.Clear();
         // Clearing the signature and the shown id makes the next load rebuild the chat with no row
         // animating.
@@ -298,7 +301,7 @@ public sealed partial class FriendsViewModel : ObservableObject
         foreach (var name in new[] { nameof(InChat), nameof(ChatTitle), nameof(ChatStatus), nameof(ChatEmpty) })
             OnPropertyChanged(name);
 
-        if (value is null)
+        if (newValue is null)
         {
             _chatTimer.Stop();
             return;

@@ -105,6 +105,11 @@ namespace Selsatro.Launcher.Views
                     Dispatcher.BeginInvoke(new Action(FocusDialog), DispatcherPriority.Input);
             };
 
+            // A rebuilt chat follows its newest message: once the rows are laid out, the chat's
+            // list scrolls to its end.
+            vm.Friends.ChatChanged += (_, _) => Dispatcher.BeginInvoke(new Action(() =>
+                Descendants<ScrollViewer>(this).FirstOrDefault(s => s.Name == "Chat")?.ScrollToEnd()), DispatcherPriority.Loaded);
+
             // Both handlers compute the same condition, so the view model pauses while the window
             // is minimized or hidden, whichever event fires.
             StateChanged += (_, _) => vm.Pause(WindowState == WindowState.Minimized || !IsVisible);
