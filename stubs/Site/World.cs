@@ -69,8 +69,9 @@ public sealed class Server
 public sealed class Session
 {
     public required Player P;
-    public string Access = "", Refresh = "";
-    public DateTimeOffset AccessEnds;
+    public string Refresh = "";
+    /// <summary>Every access token handed out to the session, with its end: a refresh leaves the earlier ones good until then.</summary>
+    public readonly Dictionary<string, DateTimeOffset> AccessEnds = [];
 }
 
 public sealed class Link
@@ -129,7 +130,7 @@ public sealed class World
     public readonly DateTimeOffset Started = DateTimeOffset.UtcNow;
     public readonly List<Player> Players = [];
     public readonly List<Server> Servers = [];
-    /// <summary>Sessions by access token and by refresh token; both keys change on every refresh.</summary>
+    /// <summary>Sessions by access token and by refresh token; every refresh adds an access token and replaces the refresh token.</summary>
     public readonly Dictionary<string, Session> ByAccess = [], ByRefresh = [];
     public readonly List<Link> Links = [];
     /// <summary>Friendships by the pair of ids, lower id first, with the day they began.</summary>
@@ -228,29 +229,34 @@ public sealed class World
     public Player? Bearer(HttpContext c)
     {
         var header = c.Request.Headers.Authorization.ToString();
-        return header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
-            && ByAccess.TryGetValue(header[7..].Trim(), out var s) && s.AccessEnds > DateTimeOffset.UtcNow ? s.P : null;
+        var token = header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header[7..].Trim() : "";
+        return ByAccess.TryGetValue(token, out var s) && s.AccessEnds[token] > DateTimeOffset.UtcNow ? s.P : null;
     }
 
-    /// <summary>A new token pair for the session; the old pair stops working (refresh rotation).</summary>
+    /// <summary>
+    /// A new token pair for the session. The old refresh token stops working (refresh rotation);
+    /// the access tokens already handed out stay good until they expire.
+    /// </summary>
     public object Issue(Session s)
     {
-        ByAccess.Remove(s.Access);
         ByRefresh.Remove(s.Refresh);
-        (s.Access, s.Refresh) = (Token(), Token());
-        s.AccessEnds = DateTimeOffset.UtcNow.AddMinutes(S.AccessMinutes);
-        ByAccess[s.Access] = s;
+        var access = Token();
+        s.Refresh = Token();
+        s.AccessEnds[access] = DateTimeOffset.UtcNow.AddMinutes(S.AccessMinutes);
+        ByAccess[access] = s;
         ByRefresh[s.Refresh] = s;
         return new
         {
-            accessToken = s.Access, refreshToken = s.Refresh, expiresIn = S.AccessMinutes * 60,
+            accessToken = access, refreshToken = s.Refresh, expiresIn = S.AccessMinutes * 60,
             account = new { displayName = s.P.Name, steamId64 = s.P.SteamId64, avatar = s.P.Avatar },
         };
     }
 
+    /// <summary>Sign-out: every access token of the session and its refresh token stop working.</summary>
     public void End(Session s)
     {
-        ByAccess.Remove(s.Access);
+        foreach (var access in s.AccessEnds.Keys)
+            ByAccess.Remove(access);
         ByRefresh.Remove(s.Refresh);
     }
 
