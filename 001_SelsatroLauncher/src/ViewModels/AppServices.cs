@@ -79,6 +79,27 @@ namespace Selsatro.Launcher.ViewModels
             }
         }
 
+        /// <summary>
+        /// Registers the selsatro: link type for the current user, so that a link on the site
+        /// starts this launcher, or reaches the running one, with the link as its argument.
+        /// </summary>
+        public static void RegisterLinks()
+        {
+            if (Environment.ProcessPath is not { } path) { return; }
+            try
+            {
+                using var key = Registry.CurrentUser.CreateSubKey("Software\\Classes\\selsatro")!;
+                key.SetValue("URL Protocol", "");
+                using var command = key.CreateSubKey("shell\\open\\command")!;
+                command.SetValue("", "\"" + path + "\" \"%1\"");
+            }
+            catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or System.IO.IOException)
+            {
+                // Links then just don't open the launcher.
+                Log.Warn("link type not registered", ex);
+            }
+        }
+
         /// <summary>Opens only canonical 17-digit SteamID64 pages; the badge can't point anywhere else.</summary>
         public static bool OpenSteamProfile(string? steamId)
         {

@@ -189,6 +189,8 @@ public sealed partial class MainViewModel : ObservableObject
             _ = FeedLoopAsync(feed);
         if (S.IsDemo)
         {
+            Friends.LoadDemo();
+            Notices.LoadDemo();
             await EnterAsync();
             return;
         }
@@ -233,6 +235,7 @@ public sealed partial class MainViewModel : ObservableObject
         // before the timers start. A failed profile read is logged and does not stop entry.
         Mode = AppMode.Main;
         OnAccountChanged();
+        ShowUpdateNotes();
         await RefreshAsync();
         Loaded = true;
         _listTimer.Start();
@@ -498,6 +501,25 @@ public sealed partial class MainViewModel : ObservableObject
             Loc.T("Update.Later"),
             AppVersion.Current.ToString(3) + " → " + version,
             notes);
+    }
+
+    /// <summary>
+    /// What is new in this build, left by the launcher that installed it: shown once, the first
+    /// time the main screen comes up with no dialog open. Demo mode leaves it for the real one.
+    /// </summary>
+    private void ShowUpdateNotes()
+    {
+        if (S.IsDemo || Mode != AppMode.Main || Dialog is not null || UpdateNotesStore.Take() is not { } notes)
+            return;
+        Dialog = new Dialog(
+            Loc.T("Update.Notes.Title"),
+            "",
+            Loc.T("Dialog.Close"),
+            () => { },
+            DialogKind.Update,
+            null,
+            AppVersion.Text,
+            NewsRules.Lines(Loc.Fa ? notes.Fa : notes.En, 6));
     }
 
     /// <summary>
