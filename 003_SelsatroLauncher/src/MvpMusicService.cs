@@ -107,7 +107,7 @@ public sealed partial class MvpMusicService
     /// but never past the ceiling, and a length it did not know means the ceiling.</summary>
     public static int PlayLength(int durationMs)
         // A little past the end, because stopping the instant a track ends cuts off its tail.
-        => durationMs is <= 0 or >= MaxPlayMs ? MaxPlayMs : durationMs + 300;
+        => durationMs is <= 0 or >= MaxPlayMs ? MaxPlayMs : Math.Min(durationMs + 300, MaxPlayMs);
 
     /// <summary>
     /// Plays one of the Player's own tracks so they can judge the sound at the level playback

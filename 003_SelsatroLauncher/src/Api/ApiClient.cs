@@ -183,7 +183,8 @@ public sealed class ApiClient : IDisposable
                 // x, and any other body leaves the error null.
                 if (text.StartsWith('{'))
                 {
-                    error = JsonDocument.Parse(text).RootElement.TryGetProperty("error", out JsonElement value) ? value.GetString() : null;
+                    using JsonDocument document = JsonDocument.Parse(text);
+                    error = document.RootElement.TryGetProperty("error", out JsonElement value) ? value.GetString() : null;
                 }
             }
             catch (JsonException)

@@ -46,7 +46,7 @@ public static class TokenStore {
             // Written by another machine or account — useless and unreadable
             // here. Drop it rather than trying on every start.
             Log.Warn("session unreadable", e);
-            // Clear swallows its own IOException, so this path still returns null.
+            // Clear swallows its own file errors, so this path still returns null.
             Clear();
             return null;
         }
@@ -57,7 +57,7 @@ public static class TokenStore {
             if (File.Exists(AppPaths.Session)) {
                 File.Delete(AppPaths.Session);
             }
-        } catch (IOException) {
+        } catch (Exception e) when (e is IOException or UnauthorizedAccessException) {
             // Signing out should never blow up over this.
         }
     }

@@ -103,6 +103,9 @@ public sealed class QueueService
                 }
 
                 A2sInfo? info = await query(host, port, ct);
+                // A reading that comes back after this watch was cancelled or replaced is dropped,
+                // so it cannot end or overwrite the watch that took its place.
+                ct.ThrowIfCancellationRequested();
                 if (info is null)
                 {
                     // A reading resets the count, so only 20 failures in a row end the watch; with
@@ -129,6 +132,7 @@ public sealed class QueueService
                         // normal 3 s wait.
                         if (HasRoom(await query(host, port, ct)))
                         {
+                            ct.ThrowIfCancellationRequested();
                             Set(QueueState.Connecting);
                             // Connecting is raised before connect runs, and Connected by Finish on
                             // success; a false from connect ends the watch as Cancelled.
