@@ -4,6 +4,7 @@
  * follow each path up to that save, and ResumeAsync with a saved session (and its cached-profile
  * fallback) is left to Windows.
  */
+using System.Diagnostics;
 using System.Net;
 using Selsatro.Launcher;
 using Selsatro.Launcher.Api;
@@ -107,6 +108,15 @@ public sealed class AuthServiceTests : TempRoot
         Assert.False(File.Exists(AppPaths.Session) || File.Exists(AppPaths.ProfileCache));
         Assert.True(changed);
         Assert.Equal((false, false), await auth.ResumeAsync());
+
+        // A session file that cannot be deleted (made immutable here, as a file the account
+        // may not delete is on Windows) still leaves the sign-out done, with nothing thrown.
+        File.WriteAllText(AppPaths.Session, "sealed");
+        Chattr("+i");
+        try { await auth.SignOutAsync(); }
+        finally { Chattr("-i"); }
+
+        static void Chattr(string flag) => Process.Start("chattr", [flag, AppPaths.Session])!.WaitForExit();
     }
 }
 
