@@ -93,8 +93,10 @@ public static class MachineId
     /// <summary>
     /// Returns null when the key or the value is missing, or when the value is not a string.
     /// </summary>
-    private static string? MachineGuid() =>
-        Registry.LocalMachine
-            .OpenSubKey(@"SOFTWARE\Microsoft\Cryptography")?
-            .GetValue("MachineGuid") as string;
+    private static string? MachineGuid()
+    {
+        using var key = Registry.LocalMachine
+            .OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
+        return key?.GetValue("MachineGuid") as string;
+    }
 }

@@ -169,8 +169,10 @@ public static class SteamFolders
         reader.roots = [];
         try
         {
-            Add(Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam")?.GetValue("SteamPath") as string, ref reader);
-            Add(Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Valve\Steam")?.GetValue("InstallPath") as string, ref reader);
+            using var user = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam");
+            Add(user?.GetValue("SteamPath") as string, ref reader);
+            using var machine = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Valve\Steam");
+            Add(machine?.GetValue("InstallPath") as string, ref reader);
             // ToList copies the roots found so far, because Add appends to the same list during
             // the loop. Only the registry roots are searched for library files, not the libraries
             // found inside them.
