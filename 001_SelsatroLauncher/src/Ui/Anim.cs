@@ -74,8 +74,16 @@ public static class Anim
                 // Only a change to true subscribes. The pop runs from Loaded rather than here,
                 // because when XAML applies the property the element is usually not loaded yet.
                 if (d is FrameworkElement el && e.NewValue is true)
-                    el.Loaded += (_, _) => Motion.Pop(el);
+                    el.Loaded += OnPopLoaded;
             }));
+
+    private static void OnPopLoaded(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement el) return;
+        // Unhooked before it plays, so the pop runs on the first load only, as Stagger's cascade.
+        el.Loaded -= OnPopLoaded;
+        Motion.Pop(el);
+    }
 
     /// <summary>
     /// Pop on first layout
@@ -150,8 +158,11 @@ public static class Anim
             new PropertyMetadata(false, (d, e) =>
             {
                 // Opacity goes from 1 to 0.55 over one second and back, so one breath takes two
-                // seconds and repeats forever. With Motion.Reduced set, nothing starts.
-                if (d is UIElement el && e.NewValue is true && !Motion.Reduced)
+                // seconds and repeats forever. With Motion.Reduced set, nothing starts. A change
+                // back to false removes the breath, and the element keeps its own opacity again.
+                if (d is not UIElement el) return;
+                if (e.NewValue is not true) { el.BeginAnimation(UIElement.OpacityProperty, null); return; }
+                if (!Motion.Reduced)
                     el.BeginAnimation(UIElement.OpacityProperty,
                         new DoubleAnimation(1, 0.55, TimeSpan.FromSeconds(1))
                         {
@@ -204,7 +215,9 @@ public static class Anim
         var begin = TimeSpan.FromMilliseconds(GetRise(el) + (Math.Clamp(ItemIndex(el), 0, 8) * 90));
         var ease = new QuinticEase { EasingMode = EasingMode.EaseOut };
         // The fade lasts 650 ms, or 140 ms with Motion.Reduced set. It shares the ease and begin
-        // time with the slide below, so both move together.
+        // time with the slide below, so both move together. Until the begin time the animation
+        // holds nothing, so the element is hidden first rather than shown whole and then cut.
+        el.Opacity = 0;
         el.BeginAnimation(UIElement.OpacityProperty,
             new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(Motion.Reduced ? 140 : 650))
             { EasingFunction = ease, BeginTime = begin });
@@ -280,12 +293,28 @@ public static class Anim
             if (w.IsActive && w.WindowState != WindowState.Minimized) { sZoom.Controller?.Resume(); sPan.Controller?.Resume(); }
             else { sZoom.Controller?.Pause(); sPan.Controller?.Pause(); }
         }
-        w.Activated += (_, _) => Sync();
-        w.Deactivated += (_, _) => Sync();
-        w.StateChanged += (_, _) => Sync();
+        EventHandler sync = (_, _) => Sync();
+        void Follow()
+        {
+            w.Activated += sync;
+            w.Deactivated += sync;
+            w.StateChanged += sync;
+            Sync();
+        }
+        // Taken out of the window, the element pauses its loops and lets go of the window's
+        // events, so the window no longer holds its clocks; loaded again, it follows once more.
+        el.Unloaded += (_, _) =>
+        {
+            w.Activated -= sync;
+            w.Deactivated -= sync;
+            w.StateChanged -= sync;
+            sZoom.Controller?.Pause();
+            sPan.Controller?.Pause();
+        };
+        el.Loaded += (_, _) => Follow();
         // Called once now so the clocks match the window's current state; after that the three
         // window events keep them in step.
-        Sync();
+        Follow();
     }
 
     /// Dot output endless
@@ -312,7 +341,8 @@ public static class Anim
     {
         if (sender is not FrameworkElement el) return;
         el.Loaded -= OnPingLoaded;
-        if (Motion.Reduced) return;
+        // With no ring to run, the element gets back the opacity it was hidden from.
+        if (Motion.Reduced) { el.ClearValue(UIElement.OpacityProperty); return; }
         var sc = new ScaleTransform(1, 1);
         el.RenderTransformOrigin = new Point(0.5, 0.5);
         el.RenderTransform = sc;

@@ -231,10 +231,12 @@ public sealed partial class MainViewModel : ObservableObject
     public async Task EnterAsync()
     {
         // Mode must be Main before OnAccountChanged, so that with no account on file that call
-        // stops the app and returns to sign-in. The first list arrives before Loaded is set and
-        // before the timers start. A failed profile read is logged and does not stop entry.
+        // stops the app and returns to sign-in, and entry ends there. The first list arrives
+        // before Loaded is set and before the timers start. A failed profile read is logged and
+        // does not stop entry.
         Mode = AppMode.Main;
         OnAccountChanged();
+        if (Mode != AppMode.Main) return;
         ShowUpdateNotes();
         await RefreshAsync();
         Loaded = true;
@@ -270,12 +272,13 @@ public sealed partial class MainViewModel : ObservableObject
         {
             // At most six tries 20 s apart, about two minutes in all. It ends early once AvatarUrl
             // is set, in demo mode, or on cancellation. The second null check skips the read when
-            // the avatar arrived during the delay.
+            // the avatar arrived during the delay. A failed read is logged, as on entry, and the
+            // next try still comes.
             for (var i = 0; i < 6 && AvatarUrl is null && !S.IsDemo && !ct.IsCancellationRequested; i++)
             {
                 await Task.Delay(TimeSpan.FromSeconds(20), ct);
                 if (AvatarUrl is null)
-                    await Profile.LoadAsync();
+                    try { await Profile.LoadAsync(); } catch (Exception e) { Log.Warn($"profile: {e.GetType().Name}: {e.Message}"); }
             }
         }
         catch (OperationCanceledException) { }
@@ -1040,7 +1043,7 @@ public sealed partial class MainViewModel : ObservableObject
         var search = Search.Trim();
         if (search.Length == 0) return true;
         return r.Name.Contains(search, StringComparison.OrdinalIgnoreCase)
-            || r.MapFa.Contains(search, StringComparison.OrdinalIgnoreCase)
+            || r.MapLatin.Contains(search, StringComparison.OrdinalIgnoreCase)
             || Maps.Info(r.Server.Map).Fa.Contains(search, StringComparison.OrdinalIgnoreCase)
             || (r.Server.Map ?? "").Contains(search, StringComparison.OrdinalIgnoreCase);
     }

@@ -119,6 +119,8 @@ namespace Selsatro.Launcher.Views
 
             // The inset applies only while maximized and drops back to zero in any other state.
             StateChanged += (_, _) => Root.Margin = WindowState == WindowState.Maximized ? new(7) : new(0);
+            // Restore may have maximized the window before the handler above existed.
+            if (WindowState == WindowState.Maximized) { Root.Margin = new(7); }
         }
 
         /// <summary>Moves keyboard focus to the dialog's OK button.</summary>
