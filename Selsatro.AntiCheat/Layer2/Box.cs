@@ -6,7 +6,7 @@ namespace Selsatro.AntiCheat.Layer2;
 /// <summary>A screen rectangle.</summary>
 public readonly record struct Box(int Left, int Top, int Right, int Bottom)
 {
-    public long Area => Math.Max(0L, (long)(Right - Left)) * Math.Max(0L, (long)(Bottom - Top));
+    public long Area => Math.Max(0L, Right - Left) * Math.Max(0L, Bottom - Top);
 
     public long OverlapWith(Box other)
     {

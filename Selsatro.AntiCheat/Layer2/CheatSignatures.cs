@@ -177,9 +177,8 @@ public static class CheatSignatures
         if (string.IsNullOrWhiteSpace(text)) return "";
         var sb = new System.Text.StringBuilder(text.Length + 4).Append(' ');
         char lastClass = ' ';
-        foreach (var raw in text)
+        foreach (var c in text)
         {
-            var c = raw;
             char cls = char.IsLetter(c) ? 'L' : char.IsDigit(c) ? 'D' : ' ';
             // Runs of non-alphanumeric characters collapse to one space, and no space follows
             // another, so the output never holds two spaces in a row.
