@@ -292,15 +292,15 @@ public sealed class Layer2Monitor
 
         if (correlated.Count == 0)
         {
-            _noted.Remove("C500");
+            _noted.Remove(RuleIds.Correlation);
             return;
         }
 
-        if (_noted.Add("C500"))
+        if (_noted.Add(RuleIds.Correlation))
         {
             // The correlated rule ids are sorted, so the same combination always logs the same
             // text.
-            _onNote($"rule C500 {string.Join("+", correlated.Select(RuleIds.Of).Order())}: two tied findings together, blocks");
+            _onNote($"rule {RuleIds.Correlation} {string.Join("+", correlated.Select(RuleIds.Of).Order())}: two tied findings together, blocks");
         }
     }
 }
