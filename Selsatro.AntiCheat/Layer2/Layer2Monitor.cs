@@ -186,11 +186,11 @@ public sealed class Layer2Monitor
             {
                 // A reading refused by the OS, or made while the game changed, is not
                 // counted as a failed check.
-                bool mine = e is System.ComponentModel.Win32Exception;
+                bool excused = e is System.ComponentModel.Win32Exception;
                 // A failure counts only if it is not a Win32Exception and a fresh lookup returns
                 // the same game pid as at the start of the pass. _onFailure hears every caught
                 // exception, and an OperationCanceledException is not caught and leaves Tick.
-                if (!mine && _findGame() == game)
+                if (!excused && _findGame() == game)
                 {
                     _failures[area.Name] = _failures.GetValueOrDefault(area.Name) + 1;
                 }
