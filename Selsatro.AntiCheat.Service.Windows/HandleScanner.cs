@@ -46,19 +46,19 @@ public sealed class HandleScanner : ILayer2Scanner
         }
         // If this returns zero, only process handles are listed, so the thread check sees an empty
         // list and is skipped.
-        var gameThread = Win32.OpenOwnThread();
+        var ownThread = Win32.OpenOwnThread();
         var gameThreads = new List<IntPtr>();
         try
         {
             List<Win32.HandleEntry> handles;
             List<Win32.HandleEntry> threads;
-            if (gameThread == IntPtr.Zero)
+            if (ownThread == IntPtr.Zero)
             {
                 handles = Win32.ProcessHandles(own, Environment.ProcessId);
                 threads = [];
             }
             else
-                (handles, threads) = Win32.ProcessAndThreadHandles(own, gameThread, Environment.ProcessId);
+                (handles, threads) = Win32.ProcessAndThreadHandles(own, ownThread, Environment.ProcessId);
             var windowsDir = SystemFolders.Windows;
             var steam = SteamFolders.Roots();
             var flagged = new List<int>();
@@ -96,8 +96,8 @@ public sealed class HandleScanner : ILayer2Scanner
             {
                 foreach (var tid in Win32.ThreadIds(game))
                 {
-                    var resolved = Win32.OpenThreadForQuery(tid);
-                    if (resolved != IntPtr.Zero) gameThreads.Add(resolved);
+                    var thread = Win32.OpenThreadForQuery(tid);
+                    if (thread != IntPtr.Zero) gameThreads.Add(thread);
                 }
                 foreach (var holder in threatThreads)
                 {
@@ -127,7 +127,7 @@ public sealed class HandleScanner : ILayer2Scanner
         finally
         {
             foreach (var thread in gameThreads) Win32.CloseHandle(thread);
-            if (gameThread != IntPtr.Zero) Win32.CloseHandle(gameThread);
+            if (ownThread != IntPtr.Zero) Win32.CloseHandle(ownThread);
             Win32.CloseHandle(own);
         }
     }
