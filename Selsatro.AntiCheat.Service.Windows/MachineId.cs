@@ -77,12 +77,12 @@ public static class MachineId
             {
                 using var drives = new ManagementObjectSearcher(
                     $"ASSOCIATORS OF {{Win32_DiskPartition.DeviceID='{part["DeviceID"]}'}} WHERE AssocClass = Win32_DiskDriveToDiskPartition");
-                using var caught = drives.Get();
-                foreach (var caughtOne in caught)
+                using var disks = drives.Get();
+                foreach (var disk in disks)
                 {
-                    using (caughtOne)
+                    using (disk)
                     {
-                        if (caughtOne["SerialNumber"] is string s) return s;
+                        if (disk["SerialNumber"] is string s) return s;
                     }
                 }
             }
