@@ -35,7 +35,7 @@ public sealed class HandleScanner : ILayer2Scanner
     {
         // The value is read without a null check, so the scan must only run with a game pid set.
         var game = context.GamePid!.Value;          // non-null: NeedsGame
-        var own = Win32.OpenProcess(0x1000, inherit: false, game);
+        var own = Win32.OpenProcess(Win32.ProcessQueryLimited, inherit: false, game);
         if (own == IntPtr.Zero)
         {
             // ERROR_INVALID_PARAMETER: the game is not open to us, and the round carries no verdict.

@@ -88,7 +88,7 @@ public sealed class MemoryIntegrityScanner : ILayer2Scanner
             }
 
             // A denied read says nothing, and a small amount of such memory is not a finding.
-            if (_execWritableBytes(pid) is not { } bytes || bytes < 262_144)
+            if (_execWritableBytes(pid) is not { } bytes || bytes < LoaderMemoryRules.MinBytes)
             {
                 // For example, 200,000 bytes stops here, while 262,144 bytes (256 KiB) or more
                 // goes on; a null from a failed open or read also stops here.

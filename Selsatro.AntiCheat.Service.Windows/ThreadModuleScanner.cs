@@ -66,7 +66,7 @@ public sealed class ThreadModuleScanner : ILayer2Scanner, IBlindAware
             // Only the one native error code checked here sets Blind; any other Win32 error still
             // returns nothing. Either way the history is forgotten, so a thread must again be seen
             // twice after a failure.
-            Blind = e.NativeErrorCode == 5;
+            Blind = e.NativeErrorCode == Win32.ErrorAccessDenied;
             _seen.Clear();
             return [];
         }
