@@ -29,7 +29,7 @@ public static class AppVersion
     public static Version? Parse(string? text) =>
         Version.TryParse(text?.Trim() ?? "", out var v) ? Normalize(v) : null;
 
-    /// <summary>True when <paramref name="current"/> is below the server's minimum (FR-07-b).</summary>
+    /// <summary>True when <paramref name="current"/> is below the server's minimum.</summary>
     public static bool Blocked(Version current, string? minVersion)
     {
         // Text that doesn't parse never blocks. With current 1.1.9, a minimum of "1.2" (read as
@@ -38,7 +38,7 @@ public static class AppVersion
         return minimum != null && current < minimum;
     }
 
-    /// <summary>True when a server-advertised version is newer than <paramref name="current"/> (FD: available update).</summary>
+    /// <summary>True when a server-advertised version is newer than <paramref name="current"/>.</summary>
     public static bool Newer(Version current, string? other)
     {
         // Strictly greater: an equal version, or one that differs only in a fourth part, is not

@@ -14,7 +14,7 @@ namespace Selsatro.Launcher;
 
 /// <summary>
 /// The dated signature file as it stays on disk: the inner json plus the
-/// signature over it, verified before use (BR-07 — nothing of the
+/// signature over it, verified before use (nothing of the
 /// signatures arrives unsigned).
 /// </summary>
 public static class SignatureStore
@@ -27,7 +27,7 @@ public static class SignatureStore
     /// <summary>
     /// The saved names with their version, only after the signature
     /// checks out; null when there is nothing saved or it isn't valid —
-    /// callers keep running without the layer (FR-02 / FR-34).
+    /// callers keep running without the layer.
     /// </summary>
     public static IReadOnlyList<CheatSignature>? Load(string publicKeyPem, string? folder = null) =>
         Open(folder, publicKeyPem)?.Signatures;
@@ -56,7 +56,7 @@ public static class SignatureStore
         }
     }
 
-    /// <summary>Signature-checked parse of a downloaded file (BR-07); null when the signature is wrong.</summary>
+    /// <summary>Signature-checked parse of a downloaded file; null when the signature is wrong.</summary>
     public static (int Version, IReadOnlyList<CheatSignature> Signatures)? Check(
         byte[] json, string signatureBase64, string publicKeyPem)
     {
@@ -82,10 +82,10 @@ public static class SignatureStore
 }
 
 /// <summary>
-/// FR-34 — cheat names reach the running launcher without a reinstall.
+/// Cheat names reach the running launcher without a reinstall.
 /// Until one is downloaded the layer keeps what it had; a file that
 /// fails the signature check is dropped on the floor and the saved one
-/// stays (FR-02).
+/// stays.
 /// </summary>
 public sealed class SignatureFeedService
 {
@@ -109,7 +109,7 @@ public sealed class SignatureFeedService
     /// <summary>
     /// Fetches both files, verifies, and saves only a list that is newer
     /// than what is already there and signed. False on a network failure or
-    /// a bad signature — the old list stays (FR-02).
+    /// a bad signature — the old list stays.
     /// </summary>
     public async Task<bool> RefreshAsync(CancellationToken ct = default)
     {

@@ -9,12 +9,12 @@ namespace Selsatro.Launcher;
 
 /// <summary>
 /// The decisions of the friends panel, kept out of the wpf code behind so
-/// they can be tested (FR-26).
+/// they can be tested.
 /// </summary>
 public static class SocialRules
 {
     /// <summary>
-    /// A span, turned into what is said about it (FR-26): the wording is a
+    /// A span, turned into what is said about it: the wording is a
     /// token and a count the app fills in, so the panel follows the
     /// language the user chose.
     /// </summary>
@@ -38,7 +38,7 @@ public static class SocialRules
         _ => 2,
     };
 
-    /// <summary>In game first, then on the site, then the rest; inside a group, the unread first (FR-26).</summary>
+    /// <summary>In game first, then on the site, then the rest; inside a group, the unread first.</summary>
     public static List<FriendView> Sorted(IEnumerable<FriendView> friends)
     {
         // OrderBy is stable. Sorting the bool in descending order puts true, meaning any unread,
@@ -51,8 +51,8 @@ public static class SocialRules
     }
 
     /// <summary>
-    /// The notices not seen in this session, in the order they came
-    /// (FR-26). <paramref name="seen"/> is the session's memory; it is
+    /// The notices not seen in this session, in the order they came.
+    /// <paramref name="seen"/> is the session's memory; it is
     /// mutated here so the caller doesn't repeat itself.
     /// </summary>
     public static List<NoticeItem> Fresh(IEnumerable<NoticeItem> items, HashSet<Guid> seen)
@@ -68,7 +68,7 @@ public static class SocialRules
     }
 
     /// <summary>
-    /// Joining needs somewhere to join (FR-26-f): a friend who is in a game
+    /// Joining needs somewhere to join: a friend who is in a game
     /// and telling us where it is. The address in the presence is
     /// "host:port"; anything else — no game, no address, no valid port —
     /// is not joinable, and the button stays off.

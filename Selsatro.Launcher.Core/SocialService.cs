@@ -12,7 +12,7 @@ namespace Selsatro.Launcher;
 
 /// <summary>
 /// Everything the friends panel does against the API: requests, accepted
-/// ways in, chat (FR-26).
+/// ways in, chat.
 ///
 /// Every call here is a plain REST request under the account's Bearer —
 /// nothing is kept between them.
@@ -35,21 +35,21 @@ public sealed class SocialService
 
     // ---- friends ------------------------------------------------------
 
-    /// <summary>Friends together with their presence (FR-26).</summary>
+    /// <summary>Friends together with their presence.</summary>
     public Task<ApiResult<FriendsView>> FriendsAsync(CancellationToken ct) =>
         _api.GetAsync<FriendsView>("/api/launcher/friends", ct, auth: true);
 
-    /// <summary>Counters for the header (FR-26-h).</summary>
+    /// <summary>Counters for the header.</summary>
     public Task<ApiResult<FriendSummary>> SummaryAsync(CancellationToken ct = default) =>
         _api.GetAsync<FriendSummary>("/api/launcher/friends/summary", ct, auth: true);
 
-    /// <summary>Who they might be (FR-26-d / FR-26-e).</summary>
+    /// <summary>Who they might be.</summary>
     public Task<ApiResult<List<SearchHit>>> SearchAsync(string query, CancellationToken ct) =>
         _api.GetAsync<List<SearchHit>>("/api/launcher/friends/search?q=" + Uri.EscapeDataString(query.Trim()), ct, auth: true);
 
     /// <summary>
     /// A request for an account or a steam64. <c>Sent</c> means it lands in
-    /// the notifications of the addressed account (FR-26-a).
+    /// the notifications of the addressed account.
     /// </summary>
     public Task<ApiResult<RequestResult>> RequestAsync(Guid? accountId, string? steamId64,
         CancellationToken ct) =>
@@ -69,40 +69,40 @@ public sealed class SocialService
 
     // ---- chat ---------------------------------------------------------
 
-    /// <summary>A page of the conversation; a null <paramref name="before"/> is its end (FR-26-b / FR-26-c).</summary>
+    /// <summary>A page of the conversation; a null <paramref name="before"/> is its end.</summary>
     public Task<ApiResult<ChatHistory>> HistoryAsync(Guid friend, long? before, CancellationToken ct) =>
         _api.GetAsync<ChatHistory>($"/api/launcher/chat/{friend}" +
             (before is { } b ? $"?before={b}" : ""), ct, auth: true);
 
-    /// <summary>Exactly one message out; a failure is left as the launcher saw it (FR-26-f).</summary>
+    /// <summary>Exactly one message out; a failure is left as the launcher saw it.</summary>
     public Task<ApiResult<ChatMessage>> SendAsync(Guid friend, string body, CancellationToken ct) =>
         _api.PostAsync<ChatMessage>($"/api/launcher/chat/{friend}",
             new { body }, ct, auth: true);
 
-    /// <summary>A "join me" to one friend: the button of FR-26-f.</summary>
+    /// <summary>A "join me" to one friend.</summary>
     public Task<ApiResult<ChatMessage>> InviteAsync(Guid friend, Guid serverId, CancellationToken ct) =>
         _api.PostAsync<ChatMessage>($"/api/launcher/chat/{friend}/invite",
             new { serverId }, ct, auth: true);
 
-    /// <summary>Clears the conversation (FR-27).</summary>
+    /// <summary>Clears the conversation.</summary>
     public Task<ApiResult<Empty>> ClearAsync(Guid friend, CancellationToken ct) =>
         _api.DeleteAsync<Empty>($"/api/launcher/chat/{friend}", ct, auth: true);
 
-    /// <summary>Everything up to now is read (FR-26-c).</summary>
+    /// <summary>Everything up to now is read.</summary>
     public Task<ApiResult<Empty>> ReadAsync(Guid friend, CancellationToken ct) =>
         _api.PostAsync<Empty>($"/api/launcher/chat/{friend}/read", null, ct, auth: true);
 
     // ---- notifications ------------------------------------------------
 
-    /// <summary>Everything that came, and what is still waiting for an answer (FR-26).</summary>
+    /// <summary>Everything that came, and what is still waiting for an answer.</summary>
     public Task<ApiResult<NoticeList>> NoticesAsync(CancellationToken ct = default) =>
         _api.GetAsync<NoticeList>("/api/launcher/notifications", ct, auth: true);
 
-    /// <summary>Counters for the marker on the header (FR-26-h).</summary>
+    /// <summary>Counters for the marker on the header.</summary>
     public Task<ApiResult<NoticeSummary>> NoticeSummaryAsync(CancellationToken ct = default) =>
         _api.GetAsync<NoticeSummary>("/api/launcher/notifications/summary", ct, auth: true);
 
-    /// <summary>Marks what has just been seen (FR-26); null ids mark them all.</summary>
+    /// <summary>Marks what has just been seen; null ids mark them all.</summary>
     public Task<ApiResult<Empty>> NoticesReadAsync(IReadOnlyList<Guid>? ids, CancellationToken ct = default) =>
         _api.PostAsync<Empty>("/api/launcher/notifications/read",
             new { ids }, ct, auth: true);

@@ -11,8 +11,8 @@ using System.Text.Json;
 namespace Selsatro.Launcher;
 
 /// <summary>
-/// What a launcher build is allowed to take from the server (FR-07 / BR-06 /
-/// BR-07). Two pure rules plus one signature check; the network and the disk
+/// What a launcher build is allowed to take from the server.
+/// Two pure rules plus one signature check; the network and the disk
 /// are the service's business, so the tests never need either.
 /// </summary>
 public static class UpdateCheck
@@ -74,7 +74,7 @@ public static class UpdateCheck
     /// failure: bad signature, bad JSON, a version that isn't one, a file
     /// path that isn't safe, or a size/hash that can't be a file. This is
     /// the single gate: nothing downstream sees a manifest it wasn't
-    /// signed to be (BR-07).
+    /// signed to be.
     /// </summary>
     public static UpdateManifest? Open(byte[] manifest, string signatureBase64, string publicKeyPem)
     {

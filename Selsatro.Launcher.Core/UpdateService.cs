@@ -11,23 +11,23 @@ using Selsatro.Launcher.Api;
 
 namespace Selsatro.Launcher;
 
-/// <summary>States of the launcher's own update (BR-06).</summary>
+/// <summary>States of the launcher's own update.</summary>
 public enum UpdateState { Unknown, None, Checking, Downloading, Ready, Failed }
 
 /// <summary>
-/// FR-07 / BR-06 — ask whether a newer launcher exists, fetch it, hold it
+/// Ask whether a newer launcher exists, fetch it, hold it
 /// ready, never install it mid-game.
 ///
 /// The launcher checks: the signed manifest comes first, and the files are
 /// fetched — each verified against its signed hash, and rejected if it
 /// doesn't match (deleted). Ready only when every file matched; until then
-/// the old launcher keeps running (BR-06).
+/// the old launcher keeps running.
 ///
 /// All I/O and timing is the service's; the decisions are <see cref="UpdateCheck"/>.
 /// </summary>
 public sealed class UpdateService
 {
-    /// <summary>Re-check this often while running (FR-07 "убирает к следующему запуску").</summary>
+    /// <summary>Re-check this often while running.</summary>
     public static readonly TimeSpan Every = TimeSpan.FromMinutes(20);
 
     private readonly ApiClient _api;
@@ -50,7 +50,7 @@ public sealed class UpdateService
     /// <summary>The manifest of the version that is <c>Ready</c> (its notes go to the launcher).</summary>
     public UpdateManifest? Manifest { get; private set; }
 
-    /// <summary>Where the new build lives on disk once it is ready (BR-06); null while it isn't.</summary>
+    /// <summary>Where the new build lives on disk once it is ready; null while it isn't.</summary>
     public string? ReadyFolder { get; private set; }
 
     public event EventHandler? Changed;
@@ -96,7 +96,7 @@ public sealed class UpdateService
 
             byte[]? data = null;
             // Downloads fail softly, so retry a couple of times, then give
-            // up on the whole update (BR-06) — the old launcher keeps going.
+            // up on the whole update — the old launcher keeps going.
             for (var attempt = 1; attempt <= 3 && data == null; attempt++)
             {
                 data = await _api.GetBytesAsync(
