@@ -30,7 +30,7 @@ public sealed class AntiCheatClient : IAntiCheatClient
     /// Server reasons after filtering to ServerOnly and removing duplicates, in first-seen order.
     /// They start empty.
     /// </summary>
-    private IReadOnlyList<string> server = Array.Empty<string>();
+    private IReadOnlyList<string> serverReasons = Array.Empty<string>();
     /// <summary>
     /// Is zero only until the first question is sent, so only that question gets FirstAskMs.
     /// </summary>
@@ -50,15 +50,15 @@ public sealed class AntiCheatClient : IAntiCheatClient
     public StatusMessage? Status { get; private set; }
 
     private IEnumerable<Finding> ServerFindings =>
-        server.Select(r => new Finding(r, Selsatro.AntiCheat.CheckResult.Bad));
+        serverReasons.Select(r => new Finding(r, Selsatro.AntiCheat.CheckResult.Bad));
 
     public void ApplyServer(IReadOnlyList<string> reasons)
     {
         var set = reasons.Where(r => Selsatro.AntiCheat.Reasons.ServerOnly.Contains(r)).Distinct(StringComparer.Ordinal).ToList();
         // The comparison depends on order, so ["a","b"] followed by ["b","a"] still replaces the
         // list and raises Changed.
-        if (set.SequenceEqual(server, StringComparer.Ordinal)) return;
-        server = set;
+        if (set.SequenceEqual(serverReasons, StringComparer.Ordinal)) return;
+        serverReasons = set;
         Changed?.Invoke(this, EventArgs.Empty);
     }
 
@@ -122,9 +122,9 @@ public sealed class AntiCheatClient : IAntiCheatClient
         {
             // The result of ensureRunning is ignored; the question is asked either way.
             ensureRunning?.Invoke();
-            var ask = await StatusPipe.AskAsync(DateTimeOffset.UtcNow, ct, asked++ == 0 ? FirstAskMs : 2000);
-            missed = ask is null ? missed + 1 : 0;
-            if (ask is null)
+            var answer = await StatusPipe.AskAsync(DateTimeOffset.UtcNow, ct, asked++ == 0 ? FirstAskMs : 2000);
+            missed = answer is null ? missed + 1 : 0;
+            if (answer is null)
             {
                 if (missed < MissedBeforeDown)
                 {
@@ -139,7 +139,7 @@ public sealed class AntiCheatClient : IAntiCheatClient
 
             // The made-up status always has the same version and findings. Repeated misses
             // therefore pass Same in Take and refresh Status without raising Changed.
-            Take(ask ?? new StatusMessage("0.0.0",
+            Take(answer ?? new StatusMessage("0.0.0",
                 new[] { new Finding("service_down", Selsatro.AntiCheat.CheckResult.Bad) }, null, DateTimeOffset.UtcNow));
         }
         catch (Exception e) when (e is not OperationCanceledException)

@@ -57,12 +57,12 @@ public sealed class DemoData : IGameData
             var board = Enumerable.Range(0, maintenance ? 0 : players)
                 .Select(p =>
                 {
-                    var name2 = Names[n++ % Names.Length];
+                    var playerName = Names[n++ % Names.Length];
                     // For p = 3 on the second server (i = 1): kills (21 + 3) % 28 = 24, score 48 +
                     // 3 = 51, deaths 16, ping 20 + 39 = 59, team 3 since p is odd.
                     var kills = (p * 7 + i * 3) % 28;
                     return new ScoreboardPlayer(
-                        SteamId64: $"7656119800010{n:0000}", Name: name2,
+                        SteamId64: $"7656119800010{n:0000}", Name: playerName,
                         Team: p % 2 == 0 ? 2 : 3, Score: kills * 2 + p % 5,
                         Kills: kills, Deaths: (p * 5 + i) % 19,
                         Ping: 20 + (p * 13) % 60, Avatar: null);

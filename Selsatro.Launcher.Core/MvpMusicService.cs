@@ -227,10 +227,10 @@ public sealed partial class MvpMusicService
         // copy under either extension has already been returned above.
         if (bytes is null || bytes.Length == 0 || bytes.Length > MaxBytes) return null;
 
-        var ext2 = Kind(bytes);
-        if (ext2 is null) return null;
+        var kind = Kind(bytes);
+        if (kind is null) return null;
 
-        string file = Path.Combine(Folder, id + "." + ext2);
+        string file = Path.Combine(Folder, id + "." + kind);
         try
         {
             await File.WriteAllBytesAsync(file, bytes, ct);
