@@ -17,11 +17,7 @@ namespace Selsatro.Launcher;
 /// </summary>
 public static class UpdateNotesStore
 {
-    /// <summary>
-    /// This method's name hides System.IO.File, which is why the calls below spell that class out
-    /// in full.
-    /// </summary>
-    private static string File(string version) => Path.Combine(AppPaths.Updates, "notes-" + version + ".json");
+    private static string NotesFile(string version) => Path.Combine(AppPaths.Updates, "notes-" + version + ".json");
 
     /// <summary>Written while the update is being applied, for the version that is about to
     /// start, so the new launcher never mistakes its own release for someone else's.</summary>
@@ -34,7 +30,7 @@ public static class UpdateNotesStore
             // version.
             var text = JsonSerializer.Serialize(m.Notes ?? new(null, null), ApiClient.Json);
             // The manifest's version is cut to three parts before it becomes part of the name.
-            System.IO.File.WriteAllText(File(AppVersion.Parse(m.Version).ToString(3)), text);
+            File.WriteAllText(NotesFile(AppVersion.Parse(m.Version).ToString(3)), text);
         }
         catch (IOException) { }
     }
@@ -44,14 +40,14 @@ public static class UpdateNotesStore
     /// falls back to the game's own data instead of refusing to start.</summary>
     public static UpdateNotes? Take()
     {
-        var path = File(AppVersion.Text);
+        var path = NotesFile(AppVersion.Text);
         try
         {
-            if (!System.IO.File.Exists(path)) return null;
-            var notes = JsonSerializer.Deserialize<UpdateNotes>(System.IO.File.ReadAllText(path), ApiClient.Json);
+            if (!File.Exists(path)) return null;
+            var notes = JsonSerializer.Deserialize<UpdateNotes>(File.ReadAllText(path), ApiClient.Json);
             // Deleted straight after a successful read, so a second Take for the same build
             // returns null.
-            System.IO.File.Delete(path);
+            File.Delete(path);
             return notes;
         }
         catch (Exception e) when (e is IOException or JsonException) { return null; }
