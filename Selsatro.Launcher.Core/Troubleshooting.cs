@@ -211,7 +211,7 @@ public sealed class Troubleshooter
             for (var i = 0; i < 30 && !ct.IsCancellationRequested; i++)
             {
                 // A probe with no reply adds null, so the list has exactly one entry per attempt.
-                samples.Add((await Query(bestEp.Item1, bestEp.Item2, ct))?.RoundTripMs);
+                samples.Add((await Query(bestEp.Host, bestEp.Port, ct))?.RoundTripMs);
                 await Task.Delay(100, ct);
             }
 
