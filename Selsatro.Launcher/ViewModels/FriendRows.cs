@@ -27,8 +27,7 @@ public static class Clip
 
 public static class TimeText
 {
-    /// <summary>"2 دقیقه پیش" - relative times in the two languages, and tehran clock time
-    /// (SELSATRO.SPEC.md §3.3).</summary>
+    /// <summary>"2 دقیقه پیش" - relative times in the two languages, and tehran clock time.</summary>
     public static string Ago(DateTimeOffset at)
     {
         var (key, minutes) = SocialRules.Ago(DateTimeOffset.UtcNow - at);
@@ -41,7 +40,7 @@ public static class TimeText
 }
 
 /// <summary>
-/// A friend on the roster (SELSATRO.SPEC.md §3.3–§3.6).
+/// A friend on the roster.
 /// </summary>
 public sealed partial class FriendRow : ObservableObject
 {
@@ -92,7 +91,7 @@ public sealed partial class FriendRow : ObservableObject
     [ObservableProperty] private bool _isSelected;
 }
 
-/// <summary>Someone wants to be friends (§3.5).</summary>
+/// <summary>Someone wants to be friends.</summary>
 public sealed class RequestRow
 {
     public RequestRow(RequestView view)

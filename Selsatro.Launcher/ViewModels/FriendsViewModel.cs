@@ -22,7 +22,7 @@ using Selsatro.Launcher.Ui;
 namespace Selsatro.Launcher.ViewModels;
 
 /// <summary>The friends page. One list left; the open chat right; nothing else.
-/// Polling is deliberate: the backend is plain HTTP, the ticket is "at most a few
+/// Polling is deliberate: the backend is plain HTTP, the wait asked for is "at most a few
 /// seconds", and a websocket plus reconnect logic buys nothing at this size.</summary>
 public sealed partial class FriendsViewModel : ObservableObject
 {

@@ -16,7 +16,7 @@ using Selsatro.Launcher.Ui;
 namespace Selsatro.Launcher.ViewModels;
 
 /// <summary>
-/// The waiting room (SELSATRO.SPEC.md §12): asking until someone leaves, and the one screen to
+/// The waiting room: asking until someone leaves, and the one screen to
 /// cancel from. It's an overlay rather than the home card alone, so the cancel is always
 /// in sight.
 /// </summary>

@@ -19,7 +19,7 @@ using Selsatro.Launcher.Ui;
 namespace Selsatro.Launcher.ViewModels;
 
 /// <summary>
-/// The settings page (SELSATRO.SPEC.md §19.14). Choices are saved at once and most take
+/// The settings page. Choices are saved at once and most take
 /// effect on the spot.
 /// </summary>
 public sealed partial class SettingsViewModel : ObservableObject
@@ -207,7 +207,7 @@ public sealed partial class SettingsViewModel : ObservableObject
             // Live: if a tune is already playing, the level moves with the slider.
             Main.S.Mvp?.SetVolume(volume);
 
-            // A short tune to hear the level by, played after the user pauses (SELSATRO.SPEC.md §19.14).
+            // A short tune to hear the level by, played after the user pauses.
             _previewTimer?.Stop();
             // A fresh timer replaces the stopped one each time, so only the last movement's timer
             // can tick.
@@ -244,7 +244,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     [RelayCommand]
     private static void OpenLogs() => AppServices.OpenFolder(AppPaths.Logs);
 
-    /// <summary>Check for a newer launcher version (SELSATRO.SPEC.md §20).</summary>
+    /// <summary>Check for a newer launcher version.</summary>
     [RelayCommand]
     private async Task CheckUpdate()
     {
