@@ -335,15 +335,15 @@ public sealed partial class MainViewModel : ObservableObject
             _lastUnread = sum.Unread;
         }
         var n = await social.NoticeSummaryAsync();
-        if (n.Value is { } sum2)
+        if (n.Value is { } noticeSum)
         {
             // On the first pass _lastNotices is -1, so any count, zero included, is above it and
             // AnnounceAsync runs. Later passes announce only on a rise, never on a fall.
-            NoticeBadge = sum2.Unread;
+            NoticeBadge = noticeSum.Unread;
             // new notices since the last check: announce them
-            if (sum2.Unread != _lastNotices && (sum2.Unread > _lastNotices || _lastNotices < 0))
+            if (noticeSum.Unread != _lastNotices && (noticeSum.Unread > _lastNotices || _lastNotices < 0))
                 await Notices.AnnounceAsync();
-            _lastNotices = sum2.Unread;
+            _lastNotices = noticeSum.Unread;
         }
     }
 
@@ -415,18 +415,18 @@ public sealed partial class MainViewModel : ObservableObject
         // yet, blocked with its first reason, error, and otherwise ready.
         var ac = S.AntiCheat;
         AcInstalled = ac.Installed;
-        var f = ac.For(global::Selsatro.AntiCheat.ServerKind.Public);
-        var c = ac.For(global::Selsatro.AntiCheat.ServerKind.Mix);
-        AcBlocks = f.State == global::Selsatro.AntiCheat.VerdictState.Blocked;
-        AcIntro = Loc.T(f.State == global::Selsatro.AntiCheat.VerdictState.Blocked ? "Ac.BlockedNeeds" : "Ac.MixNeeds");
+        var publicVerdict = ac.For(global::Selsatro.AntiCheat.ServerKind.Public);
+        var mixVerdict = ac.For(global::Selsatro.AntiCheat.ServerKind.Mix);
+        AcBlocks = publicVerdict.State == global::Selsatro.AntiCheat.VerdictState.Blocked;
+        AcIntro = Loc.T(publicVerdict.State == global::Selsatro.AntiCheat.VerdictState.Blocked ? "Ac.BlockedNeeds" : "Ac.MixNeeds");
         AcChip = Loc.F("Ac.Chip.Prefix", !ac.Installed ? Loc.T("Ac.State.not_installed") : ac.Status is null ? Loc.T("Ac.State.starting")
-            : f.State == global::Selsatro.AntiCheat.VerdictState.Blocked ? Loc.T("Ac.Reason." + f.Reasons[0])
-            : f.State == global::Selsatro.AntiCheat.VerdictState.Error ? Loc.T("Ac.State.error") : Loc.T("Ac.State.ready"));
+            : publicVerdict.State == global::Selsatro.AntiCheat.VerdictState.Blocked ? Loc.T("Ac.Reason." + publicVerdict.Reasons[0])
+            : publicVerdict.State == global::Selsatro.AntiCheat.VerdictState.Error ? Loc.T("Ac.State.error") : Loc.T("Ac.State.ready"));
         AcFixes.Clear();
         // Merges the Public reasons, Mix reasons and Public advice without ordinal duplicates, and
         // flags each entry that is a Public blocking reason.
-        foreach (var cause in f.Reasons.Concat(c.Reasons).Concat(f.Advice).Distinct(StringComparer.Ordinal))
-            AcFixes.Add(new AcFix(Loc.T("Ac.Reason." + cause), Loc.T("Ac.Fix." + cause), f.Reasons.Contains(cause)));
+        foreach (var cause in publicVerdict.Reasons.Concat(mixVerdict.Reasons).Concat(publicVerdict.Advice).Distinct(StringComparer.Ordinal))
+            AcFixes.Add(new AcFix(Loc.T("Ac.Reason." + cause), Loc.T("Ac.Fix." + cause), publicVerdict.Reasons.Contains(cause)));
         // a join button that had "do this first" turns into "play" the moment that is no longer true
         foreach (var r in Servers)
             r.Update(r.Server, r.Players);

@@ -1,7 +1,7 @@
 /*
  * Loads the signed-in player's profile through the main view model's data service and turns it
  * into bindable text and collections for the profile page. LoadAsync fetches the profile, keeps
- * the last good copy in _p, and then calls Relabel, which rebuilds every label and refills the
+ * the last good copy in _profile, and then calls Relabel, which rebuilds every label and refills the
  * Stats, History and Maps collections from that copy. The commands copy the player id, open the
  * site or the store, or pass sign-out on to the preferences view model, all through the shared
  * MainViewModel.
@@ -88,11 +88,11 @@ public sealed partial class ProfileViewModel : ObservableObject
     /// This holds the last successfully loaded profile. A failed reload does not clear it, so the
     /// page keeps showing the older data.
     /// </summary>
-    private PlayerProfile? _p;
+    private PlayerProfile? _profile;
 
     /// <summary>لقب نقشهٔ پرکاربرِ کارکرد؛ نبودِ داده دادهٔ ساختگی نمی‌سازد.</summary>
     public string? TopMap =>
-        _p?.Maps?.OrderByDescending(m => m.Rounds)
+        _profile?.Maps?.OrderByDescending(m => m.Rounds)
             .FirstOrDefault()?.Map;
 
     public ObservableCollection<StatCard> Stats     { get; }
@@ -112,23 +112,23 @@ public sealed partial class ProfileViewModel : ObservableObject
 
         // The spinner only appears on the first load, when there is nothing to show yet. Later
         // refreshes update the page silently.
-        Loading = _p is null;
+        Loading = _profile is null;
 
         var r   = await _main.S.Data.ProfileAsync(id);
         Loading = false;
         // Failure is flagged only when the request returned nothing and no earlier profile exists.
-        Failed  = r.Value is null && _p is null;
+        Failed  = r.Value is null && _profile is null;
 
         if (r.Value is null)
         {
             return;
         }
 
-        _p = r.Value;
-        _main.SetPlayer(_p);
+        _profile = r.Value;
+        _main.SetPlayer(_profile);
         Relabel();
-        // TopMap is computed from _p and has no generated notifier, so it must be raised by hand
-        // after _p changes.
+        // TopMap is computed from _profile and has no generated notifier, so it must be raised by hand
+        // after _profile changes.
         OnPropertyChanged(nameof(TopMap));
         _main.OnBackdrop();
     }
@@ -136,7 +136,7 @@ public sealed partial class ProfileViewModel : ObservableObject
     /// <summary>سربرگ، درجه و آمار را از نسخهٔ فعلی نمایندهٔ پروفایل بازسازی می‌کند.</summary>
     public void Relabel()
     {
-        var p = _p;
+        var p = _profile;
         if (p is null)
         {
             return;

@@ -55,12 +55,12 @@ public sealed partial class CheckLine : ObservableObject
 /// <summary>The troubleshoot page: one row per check, with a copyable report.</summary>
 public sealed partial class TroubleshootViewModel : ObservableObject
 {
-	private readonly MainViewModel MainViewModel;
+	private readonly MainViewModel _main;
 	private IReadOnlyList<CheckResult> _results = [];
 
 	public TroubleshootViewModel(MainViewModel main)
 	{
-		MainViewModel = main;
+		_main = main;
 		Items = [];
 	}
 
@@ -95,14 +95,14 @@ public sealed partial class TroubleshootViewModel : ObservableObject
 			line.Relabel();
 			Items.Add(line);
 		});
-		if (MainViewModel.S.IsDemo || MainViewModel.S.Api is null)
+		if (_main.S.IsDemo || _main.S.Api is null)
 			_results = await DemoAsync(Report);
 		else
 		{
-			var api = MainViewModel.S.Api;
+			var api = _main.S.Api;
 			var t = new Troubleshooter(api, async ct =>
-					(await MainViewModel.S.Data.ServersAsync(ct)).Value?.Select(s => s.Server).ToList() ?? [],
-				() => MainViewModel.S.Presence?.ClockOffset);
+					(await _main.S.Data.ServersAsync(ct)).Value?.Select(s => s.Server).ToList() ?? [],
+				() => _main.S.Presence?.ClockOffset);
 			// Keeps the results so that Copy can report on them later.
 			_results = await Task.Run(() => t.RunAsync(Report));
 		}
@@ -147,9 +147,9 @@ public sealed partial class TroubleshootViewModel : ObservableObject
 	{
 		// Before the first run, _results is empty, so the report covers no checks.
 		Clip.Set(Troubleshooter.Report(_results));
-		MainViewModel.Toast(Loc.T("Copied"), ToastKind.Good);
+		_main.Toast(Loc.T("Copied"), ToastKind.Good);
 	}
 
 	[RelayCommand]
-	private void Support() => MainViewModel.S.OpenSite("/support");
+	private void Support() => _main.S.OpenSite("/support");
 }
