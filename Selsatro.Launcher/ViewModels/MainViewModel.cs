@@ -334,8 +334,7 @@ public sealed partial class MainViewModel : ObservableObject
             _lastRequests = sum.Requests;
             _lastUnread = sum.Unread;
         }
-        var n = await social.NoticeSummaryAsync();
-        if (n.Value is { } noticeSum)
+        if ((await social.NoticeSummaryAsync()).Value is { } noticeSum)
         {
             // On the first pass _lastNotices is -1, so any count, zero included, is above it and
             // AnnounceAsync runs. Later passes announce only on a rise, never on a fall.

@@ -180,7 +180,7 @@ public sealed partial class ProfileViewModel : ObservableObject
             // With zero deaths, K/D shows the kill count. For example, 12 kills and 0 deaths gives
             // 12.00, while 12 kills and 5 deaths gives 2.40.
             Stats.Add(new StatCard(
-                          Loc.N(s.Deaths == 0 ? (double)s.Kills : (double)s.Kills / s.Deaths, "0.00"),
+                          Loc.N(s.Deaths == 0 ? s.Kills : (double)s.Kills / s.Deaths, "0.00"),
                           Loc.T("Kd")));
 
             Stats.Add(new StatCard(
