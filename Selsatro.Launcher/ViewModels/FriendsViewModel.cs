@@ -523,7 +523,7 @@ public sealed partial class FriendsViewModel : ObservableObject
             return;
 
         // Messages longer than 500 characters are refused here, before any request.
-        if (text.Length > 500)
+        if (text.Length > SocialService.MaxMessage)
         {
             _main.Toast(Loc.T("Fr.Err.too_long"), ToastKind.Bad);
             return;
