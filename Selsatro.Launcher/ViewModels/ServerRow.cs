@@ -102,7 +102,7 @@ public sealed partial class ServerRow : ObservableObject
         // Persian name when the UI is Persian, otherwise the title-cased Latin name.
         var info = Maps.Info(Server.Map);
         // A null Picture marks an unknown map, so the raw map code is shown instead.
-        MapFa = Loc.Fa ? info.Fa
+        MapText = Loc.Fa ? info.Fa
               : info.Picture != null ? System.Globalization.CultureInfo.InvariantCulture.TextInfo
                     .ToTitleCase(info.Latin.ToLowerInvariant())
               : Server.Map ?? "";
@@ -130,7 +130,7 @@ public sealed partial class ServerRow : ObservableObject
 
     [ObservableProperty] private PublicServer _server;
     [ObservableProperty] private IReadOnlyList<ScoreboardPlayer> _players = Array.Empty<ScoreboardPlayer>();
-    [ObservableProperty] private string _name = "", _shortName = "", _mapFa = "", _mapLatin = "", _typeText = "", _playersText = "", _stateText = "", _actionText = "";
+    [ObservableProperty] private string _name = "", _shortName = "", _mapText = "", _mapLatin = "", _typeText = "", _playersText = "", _stateText = "", _actionText = "";
     [ObservableProperty] private string? _map;                 // map art key
     [ObservableProperty] private string _pingText = "—", _pingTip = "";
     [ObservableProperty] private PingBand _pingBand = PingBand.None;
