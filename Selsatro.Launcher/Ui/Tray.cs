@@ -45,15 +45,15 @@ public sealed class Tray : IDisposable
             // The close is always cancelled here, so the window only goes away through the
             // dialog's ExitForReal.
             e.Cancel = true;
-            if (!vm.S.Settings.CloseToTray) { Exit(); return; }
+            if (!vm.Services.Settings.CloseToTray) { Exit(); return; }
             window.Hide();
             // The hint balloon shows only once: its flag is saved after the first hide, so later
             // closes hide without a balloon.
-            if (vm.S.Settings.TrayHintShown) return;
+            if (vm.Services.Settings.TrayHintShown) return;
             Balloon(Loc.T("App.Title"), Loc.T("Tray.Hint"));
             // Settings is replaced by a copy that differs only in TrayHintShown, and then saved.
-            vm.S.Settings = vm.S.Settings with { TrayHintShown = true };
-            vm.S.Save();
+            vm.Services.Settings = vm.Services.Settings with { TrayHintShown = true };
+            vm.Services.Save();
         };
     }
 

@@ -88,7 +88,7 @@ public sealed partial class FriendsViewModel : ObservableObject
 
     /// <summary>No controller config, no social at all. The page hides behind an
     /// explanation rather than asking things that cannot work.</summary>
-    public bool Available => _demo || _main.S.Social is not null;
+    public bool Available => _demo || _main.Services.Social is not null;
 
     public bool HasFriends => Friends.Count > 0;
     public bool HasIncoming => Incoming.Count > 0;
@@ -106,7 +106,7 @@ public sealed partial class FriendsViewModel : ObservableObject
     public string ChatTitle => Selected?.Name ?? "";
     public string ChatStatus => Selected?.Status ?? "";
 
-    private SocialService? Social => _main.S.Social;
+    private SocialService? Social => _main.Services.Social;
 
     public event EventHandler? ChatChanged;
 

@@ -92,7 +92,7 @@ public sealed partial class HelpViewModel : ObservableObject
     private void OpenSupport()
     {
         // The toast appears only when OpenSite returns false.
-        if (!_main.S.OpenSite("/support"))
+        if (!_main.Services.OpenSite("/support"))
             _main.Toast(Loc.T("Connect.Failed"), ToastKind.Bad);
     }
 

@@ -80,7 +80,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     public MainViewModel(AppServices services)
     {
-        S = services;
+        Services = services;
         ServersView = CollectionViewSource.GetDefaultView(Servers);
         ServersView.Filter = o => o is ServerRow r && Matches(r);
         ApplySort();
@@ -102,21 +102,21 @@ public sealed partial class MainViewModel : ObservableObject
         _offlineTimer.Tick += async (_, _) => await RetryOfflineAsync();
         Loc.Changed += (_, _) => Relabel();
         // A heartbeat reply can block this version or wake the update loop.
-        if (S.Presence is { } pr)
+        if (Services.Presence is { } pr)
             pr.Answered += (_, reply) => OnHeartbeat(reply);
-        if (S.Auth is { } a)
+        if (Services.Auth is { } a)
             a.Changed += (_, _) => OnAccountChanged();
         // when the anti-cheat state moves, servers we refused may be open now - ask now
-        S.AntiCheat.Changed += (_, _) =>
+        Services.AntiCheat.Changed += (_, _) =>
         {
             // The relabel is queued on the application dispatcher because the chip, banner and
             // AcFixes are bound to the view.
             Application.Current.Dispatcher.BeginInvoke(new Action(RelabelAntiCheat));
-            S.Presence?.Poke();
+            Services.Presence?.Poke();
         };
     }
 
-    public AppServices S { get; }
+    public AppServices Services { get; }
     public ObservableCollection<ServerRow> Servers { get; } = [];
     public ObservableCollection<ServerRow> Favorites { get; } = [];
     public ObservableCollection<TypeCard> Types { get; } = [];
@@ -132,11 +132,11 @@ public sealed partial class MainViewModel : ObservableObject
     public FriendsViewModel Friends { get; }
     public NoticesViewModel Notices { get; }
 
-    public bool IsDemo => S.IsDemo;
+    public bool IsDemo => Services.IsDemo;
     /// <summary>
     /// True only for a local build that is not running on demo data.
     /// </summary>
-    public bool IsLocal => BuildInfo.IsLocal && !S.IsDemo;
+    public bool IsLocal => BuildInfo.IsLocal && !Services.IsDemo;
     public ICollectionView ServersView { get; }
     /// <summary>
     /// The first character of the name, upper-cased invariantly, or '?' while the name is still
@@ -178,23 +178,23 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     public async Task StartAsync()
     {
-        if (S.Updates is { } updates)
+        if (Services.Updates is { } updates)
             _ = CheckUpdatesAsync(updates);
         // Demo mode gets no news. The loop takes the presence token if one already exists;
         // otherwise it gets default, which never cancels.
-        if (S.News is { } news && !S.IsDemo)
+        if (Services.News is { } news && !Services.IsDemo)
             _ = WatchNewsAsync(news, _presence?.Token ?? default);
         // the live signature list - it changes without a launcher release
-        if (S.Signatures is { } feed)
+        if (Services.Signatures is { } feed)
             _ = FeedLoopAsync(feed);
-        if (S.IsDemo)
+        if (Services.IsDemo)
         {
             Friends.LoadDemo();
             Notices.LoadDemo();
             await EnterAsync();
             return;
         }
-        var (signedIn, offline) = await S.Auth.ResumeAsync();
+        var (signedIn, offline) = await Services.Auth.ResumeAsync();
         if (!signedIn)
         {
             Mode = AppMode.SignIn;
@@ -246,20 +246,20 @@ public sealed partial class MainViewModel : ObservableObject
         await PingAsync();
         try { await Profile.LoadAsync(); } catch (Exception e) { Log.Warn($"profile: {e.GetType().Name}: {e.Message}"); }
         GameRunning = SteamGame.Cs2Running();
-        if (S.Presence is { } presence)
+        if (Services.Presence is { } presence)
         {
             // A repeated entry cancels the earlier token first, so the earlier loops end before
             // new ones start on a fresh token.
             _presence?.Cancel();
             _presence = new CancellationTokenSource();
-            presence.RunAsync(() => S.Auth?.SignedIn ?? false, _presence.Token);
+            presence.RunAsync(() => Services.Auth?.SignedIn ?? false, _presence.Token);
         }
         // the top-map anthem - off when it is off or the game is up
-        if (S.Mvp is { } mvp)
-            mvp.RunAsync(() => S.Auth?.SignedIn ?? false, SteamGame.Cs2Running, () => S.Settings, _presence?.Token ?? default);
+        if (Services.Mvp is { } mvp)
+            mvp.RunAsync(() => Services.Auth?.SignedIn ?? false, SteamGame.Cs2Running, () => Services.Settings, _presence?.Token ?? default);
         // These loops share the presence token. Without a presence service it is default, and
         // their cancellation never fires.
-        S.AntiCheat.RunAsync(_presence?.Token ?? default);
+        Services.AntiCheat.RunAsync(_presence?.Token ?? default);
         RelabelAntiCheat();
         AvatarRetryAsync(_presence?.Token ?? default);
         BadgeLoopAsync(_presence?.Token ?? default);
@@ -274,7 +274,7 @@ public sealed partial class MainViewModel : ObservableObject
             // is set, in demo mode, or on cancellation. The second null check skips the read when
             // the avatar arrived during the delay. A failed read is logged, as on entry, and the
             // next try still comes.
-            for (var i = 0; i < 6 && AvatarUrl is null && !S.IsDemo && !ct.IsCancellationRequested; i++)
+            for (var i = 0; i < 6 && AvatarUrl is null && !Services.IsDemo && !ct.IsCancellationRequested; i++)
             {
                 await Task.Delay(TimeSpan.FromSeconds(20), ct);
                 if (AvatarUrl is null)
@@ -302,7 +302,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         try
         {
-            while (!ct.IsCancellationRequested && S.Social is not null)
+            while (!ct.IsCancellationRequested && Services.Social is not null)
             {
                 try { await RefreshBadgesAsync(); }
                 catch (Exception e) when (e is not OperationCanceledException and not OutOfMemoryException)
@@ -321,7 +321,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     internal async Task RefreshBadgesAsync()
     {
-        if (S.Social is not { } social || Mode != AppMode.Main) return;
+        if (Services.Social is not { } social || Mode != AppMode.Main) return;
         if ((await social.SummaryAsync()).Value is { } sum)
         {
             FriendBadge = sum.Requests + sum.Unread;
@@ -372,9 +372,9 @@ public sealed partial class MainViewModel : ObservableObject
         }
         if (new PublicServer(serverId ?? Guid.Empty, name, ServerKind.Public, null, 0, null, true, false, address).Endpoint is null)
             return;
-        if (!S.IsDemo)
+        if (!Services.IsDemo)
         {
-            switch (SteamGame.Readiness(S.Settings.SteamFolder, S.Settings.Cs2Folder))
+            switch (SteamGame.Readiness(Services.Settings.SteamFolder, Services.Settings.Cs2Folder))
             {
                 case GameReadiness.NoSteam: Toast(Loc.T("Connect.NoSteam"), ToastKind.Bad); return;
                 case GameReadiness.NoCs2: Toast(Loc.T("Connect.NoCs2"), ToastKind.Bad); return;
@@ -412,7 +412,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // The Public verdict drives the banner. The chip picks, in order: not installed, no status
         // yet, blocked with its first reason, error, and otherwise ready.
-        var ac = S.AntiCheat;
+        var ac = Services.AntiCheat;
         AcInstalled = ac.Installed;
         var publicVerdict = ac.For(global::Selsatro.AntiCheat.ServerKind.Public);
         var mixVerdict = ac.For(global::Selsatro.AntiCheat.ServerKind.Mix);
@@ -434,7 +434,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>
     /// Maps launcher kinds to the anti-cheat's kinds; Duel and any other kind are judged as Public.
     /// </summary>
-    internal bool AcBlocksKind(ServerKind kind) => S.AntiCheat.For(kind switch
+    internal bool AcBlocksKind(ServerKind kind) => Services.AntiCheat.For(kind switch
     {
         ServerKind.Mix => global::Selsatro.AntiCheat.ServerKind.Mix,
         ServerKind.Awp => global::Selsatro.AntiCheat.ServerKind.Awp,
@@ -511,7 +511,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     private void ShowUpdateNotes()
     {
-        if (S.IsDemo || Mode != AppMode.Main || Dialog is not null || UpdateNotesStore.Take() is not { } notes)
+        if (Services.IsDemo || Mode != AppMode.Main || Dialog is not null || UpdateNotesStore.Take() is not { } notes)
             return;
         Dialog = new Dialog(
             Loc.T("Update.Notes.Title"),
@@ -538,14 +538,14 @@ public sealed partial class MainViewModel : ObservableObject
                 if ((await news.LatestAsync(stop)).Value is { } list && list.Items.Count > 0)
                 {
                     var newest = NewsRules.Newest(list.Items);
-                    var item = NewsRules.ToAnnounce(list.Items, S.Settings.LastNewsAt);
+                    var item = NewsRules.ToAnnounce(list.Items, Services.Settings.LastNewsAt);
                     if (item is not null && Mode == AppMode.Main && Dialog is null && !GameRunning)
                     {
                         ShowNews(item);
                         RememberNews(newest);
                     }
                     // the first look only learns where the list stands
-                    else if (S.Settings.LastNewsAt is null)
+                    else if (Services.Settings.LastNewsAt is null)
                         RememberNews(newest);
                 }
                 await Task.Delay(TimeSpan.FromMinutes(20), stop);
@@ -560,9 +560,9 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     private void RememberNews(DateTimeOffset? at)
     {
-        if (at is null || at == S.Settings.LastNewsAt) return;
-        S.Settings = S.Settings with { LastNewsAt = at };
-        S.Save();
+        if (at is null || at == Services.Settings.LastNewsAt) return;
+        Services.Settings = Services.Settings with { LastNewsAt = at };
+        Services.Save();
     }
 
     private void ShowNews(NewsItem item)
@@ -574,7 +574,7 @@ public sealed partial class MainViewModel : ObservableObject
             item.TitleFor(Loc.Fa),
             summary,
             Loc.T("News.Read"),
-            () => S.OpenSite("/news/" + Uri.EscapeDataString(item.Slug)),
+            () => Services.OpenSite("/news/" + Uri.EscapeDataString(item.Slug)),
             DialogKind.News,
             Loc.T("Update.Later"),
             Loc.T("News.Badge"),
@@ -599,10 +599,10 @@ public sealed partial class MainViewModel : ObservableObject
     private async Task RefreshAsync()
     {
         // the backend found nothing to serve (a deploy, not a dead box) - say that, not "could not reach"
-        var result = await S.Data.ServersAsync();
+        var result = await Services.Data.ServersAsync();
         // Demo data never drives the offline banner. A 503 marks the site as updating; any other
         // failed reply shows the plain offline text.
-        if (!S.IsDemo)
+        if (!Services.IsDemo)
         {
             _siteUpdating = result.Status == HttpStatusCode.ServiceUnavailable;
             Offline = !result.Ok;
@@ -619,11 +619,11 @@ public sealed partial class MainViewModel : ObservableObject
                     Servers.Add(row);
                 }
                 row.Update(item.Server, item.Players);
-                row.LoadFavorite(S.Settings.Favorites.Contains(item.Server.Id.ToString()));
+                row.LoadFavorite(Services.Settings.Favorites.Contains(item.Server.Id.ToString()));
             }
             ServersView.Refresh();
         }
-        var home = (await S.Data.HomeAsync()).Value;
+        var home = (await Services.Data.HomeAsync()).Value;
         if (home is not null) Status = home.Status;
         Pick();
     }
@@ -640,8 +640,8 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // Only a successful session refresh ends offline mode; a list pass then replaces the stale
         // data.
-        if (S.Auth is null) return;
-        if (await S.Auth.RefreshAsync() is null) return;    // still offline - keep polling
+        if (Services.Auth is null) return;
+        if (await Services.Auth.RefreshAsync() is null) return;    // still offline - keep polling
         _offlineTimer.Stop();
         Offline = false;
         await RefreshAsync();
@@ -651,7 +651,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // Demo pings are each row's stored demo value plus jitter from -3 to +3, since Next
         // excludes its upper bound. An id without a stored value uses 0 as its base.
-        if (S.IsDemo)
+        if (Services.IsDemo)
         {
             var demoRand = new Random();
             foreach (var row in Servers)
@@ -711,9 +711,9 @@ public sealed partial class MainViewModel : ObservableObject
         Selected ??= Best;
         // The saved id is used only when it parses and its row is still listed. Demo mode falls
         // back to its first AWP row, live mode to none.
-        Last = Guid.TryParse(S.Settings.LastServerId, out var lastId) && _rows.TryGetValue(lastId, out var last)
+        Last = Guid.TryParse(Services.Settings.LastServerId, out var lastId) && _rows.TryGetValue(lastId, out var last)
             ? last
-            : S.IsDemo
+            : Services.IsDemo
                 ? Servers.FirstOrDefault(r => r.Server.Type == ServerKind.Awp)
                 : null;
 
@@ -779,12 +779,12 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     internal void ToggleFavorite(ServerRow row)
     {
-        var set = S.Settings.Favorites.ToList();
+        var set = Services.Settings.Favorites.ToList();
         var id = row.Id.ToString();
         set.Remove(id);
         if (row.IsFavorite) set.Add(id);
-        S.Settings = S.Settings with { Favorites = set };
-        S.Save();
+        Services.Settings = Services.Settings with { Favorites = set };
+        Services.Save();
         Pick();
         if (Tab == "fav") ServersView.Refresh();
     }
@@ -806,10 +806,10 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void Download() => S.OpenSite("/launcher");
+    private void Download() => Services.OpenSite("/launcher");
 
     [RelayCommand]
-    private void OpenAcGuide() => S.OpenSite("/news/anticheat-windows-locks");
+    private void OpenAcGuide() => Services.OpenSite("/news/anticheat-windows-locks");
 
     [RelayCommand]
     private void CloseDialog() => Dialog = null;
@@ -877,7 +877,7 @@ public sealed partial class MainViewModel : ObservableObject
         // avatar when it has none, and its premium text is empty below level 1. With no account on
         // the main screen, the loops stop and the app returns to sign-in. Every branch rebuilds
         // the greeting.
-        if (S.IsDemo)
+        if (Services.IsDemo)
         {
             var p = DemoData.Profile;
             PlayerName = p.Name;
@@ -887,7 +887,7 @@ public sealed partial class MainViewModel : ObservableObject
             RankProgress = Ranks.Progress((int)p.Rank.Xp);
             PremiumText = Loc.F("Premium.Level", p.Premium.Level);
         }
-        else if (S.Auth?.Account is { } a)
+        else if (Services.Auth?.Account is { } a)
         {
             // the profile's name wins over the account's once it is known
             PlayerName = _profileName ?? a.Name;
@@ -963,16 +963,16 @@ public sealed partial class MainViewModel : ObservableObject
         // branch, so a queued server also counts as last played.
         if (row.State is not (RowState.Live or RowState.Full))
             return;
-        if (!S.IsDemo)
+        if (!Services.IsDemo)
         {
-            switch (SteamGame.Readiness(S.Settings.SteamFolder, S.Settings.Cs2Folder))
+            switch (SteamGame.Readiness(Services.Settings.SteamFolder, Services.Settings.Cs2Folder))
             {
                 case GameReadiness.NoSteam: Toast(Loc.T("Connect.NoSteam"), ToastKind.Bad); return;
                 case GameReadiness.NoCs2: Toast(Loc.T("Connect.NoCs2"), ToastKind.Bad); return;
             }
         }
-        S.Settings = S.Settings with { LastServerId = row.Id.ToString() };
-        S.Save();
+        Services.Settings = Services.Settings with { LastServerId = row.Id.ToString() };
+        Services.Save();
         Last = row;
 
         // A full server queues instead of launching. If this same server is already queued,
@@ -980,22 +980,22 @@ public sealed partial class MainViewModel : ObservableObject
         if (row.State == RowState.Full)
         {
             // one waiting at a time - asking again elsewhere replaces it after a warning
-            if (S.Queue.Active && S.Queue.Server?.Id != row.Id)
+            if (Services.Queue.Active && Services.Queue.Server?.Id != row.Id)
             {
                 Dialog = new Dialog(
                     Loc.T("Queue.ReplaceTitle"),
-                    Loc.F("Queue.ReplaceText", S.Queue.Server?.Name ?? "", row.Name),
+                    Loc.F("Queue.ReplaceText", Services.Queue.Server?.Name ?? "", row.Name),
                     Loc.T("Queue.Replace"),
                     () => Queue.Start(row));
                 return;
             }
             // otherwise wait in line for this one
-            if (!S.Queue.Active) Queue.Start(row);
+            if (!Services.Queue.Active) Queue.Start(row);
             return;
         }
 
         // Demo mode only toasts and never launches the game.
-        if (S.IsDemo)
+        if (Services.IsDemo)
         {
             Toast(Loc.F("Connect.Demo", row.Name), ToastKind.Good);
             return;

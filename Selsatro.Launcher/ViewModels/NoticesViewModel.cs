@@ -45,7 +45,7 @@ public sealed partial class NoticesViewModel : ObservableObject
     /// The panel counts as available in demo mode even without a social client, so sample rows can
     /// show.
     /// </summary>
-    public bool Available => _demo || _main.S.Social is not null;
+    public bool Available => _demo || _main.Services.Social is not null;
     public bool Empty => Available && !Loading && _all.Count == 0;
 
     public bool AnyUnread => _all.Any(i => i.Unread);
@@ -114,7 +114,7 @@ public sealed partial class NoticesViewModel : ObservableObject
 
     public async Task LoadAsync()
     {
-        var social = _main.S.Social;
+        var social = _main.Services.Social;
         if (social is null) return;
         // The spinner shows only while nothing is listed yet, so a refresh leaves the current rows
         // on screen.
@@ -148,7 +148,7 @@ public sealed partial class NoticesViewModel : ObservableObject
     // the list — otherwise every start would repeat what was already said.
     public async Task AnnounceAsync()
     {
-        var social = _main.S.Social;
+        var social = _main.Services.Social;
         if (social is null) return;
         var list = (await social.NoticesAsync()).Value;
         if (list is null) return;
@@ -164,14 +164,14 @@ public sealed partial class NoticesViewModel : ObservableObject
             var (title, _) = NoticeTexts.For(n);
             // Punishments show as warnings; every other kind shows as success.
             _main.Toast(title, n.Kind == "Punished" ? ToastKind.Bad : ToastKind.Good);
-            _main.S.Balloon?.Invoke(Loc.T("App.Title"), title);
+            _main.Services.Balloon?.Invoke(Loc.T("App.Title"), title);
         }
     }
 
     [RelayCommand]
     private async Task MarkAllAsync()
     {
-        var social = _main.S.Social;
+        var social = _main.Services.Social;
         if (social is null) return;
         // A null id list is passed here, while `OpenAsync` passes a single id.
         await social.NoticesReadAsync(null);
@@ -183,12 +183,12 @@ public sealed partial class NoticesViewModel : ObservableObject
     [RelayCommand]
     private async Task OpenAsync(NoticeRow? row)
     {
-        if (row is null || _main.S.Social is not { } social) return;
+        if (row is null || _main.Services.Social is not { } social) return;
         // Only unread rows are reported as read, so opening a read notice makes no read call.
         if (row.Unread) await social.NoticesReadAsync([row.Item.Id]);
         // Only non-empty links that begin with a slash open, as site-relative paths; any other
         // link is ignored.
-        if (row.Item.Link is { Length: > 0 } link && link.StartsWith('/')) _main.S.OpenSite(link);
+        if (row.Item.Link is { Length: > 0 } link && link.StartsWith('/')) _main.Services.OpenSite(link);
         // Reloads even when no link opened, so the row's unread state and the badges follow the
         // server.
         await LoadAsync();

@@ -114,7 +114,7 @@ public sealed partial class ProfileViewModel : ObservableObject
         // refreshes update the page silently.
         Loading = _profile is null;
 
-        var r   = await _main.S.Data.ProfileAsync(id);
+        var r   = await _main.Services.Data.ProfileAsync(id);
         Loading = false;
         // Failure is flagged only when the request returned nothing and no earlier profile exists.
         Failed  = r.Value is null && _profile is null;
@@ -240,13 +240,13 @@ public sealed partial class ProfileViewModel : ObservableObject
     private void OpenSite()
     {
         // Before a profile loads, SteamId is empty, so the path ends at "/players/".
-        _main.S.OpenSite("/players/" + SteamId);
+        _main.Services.OpenSite("/players/" + SteamId);
     }
 
     [RelayCommand]
     private void OpenStore()
     {
-        _main.S.OpenSite("/store");
+        _main.Services.OpenSite("/store");
     }
 
     [RelayCommand]

@@ -1,5 +1,5 @@
 /*
- * Drives the queue overlay. Start gives Main.S.Queue a launch delegate and, in demo mode only, a
+ * Drives the queue overlay. Start gives Main.Services.Queue a launch delegate and, in demo mode only, a
  * fake server reading. The queue reports progress through its Changed event, which is marshalled
  * onto the UI dispatcher. OnChanged closes the overlay on the four end states, and a one-second
  * clock keeps the elapsed and player labels current.
@@ -44,7 +44,7 @@ public sealed partial class QueueViewModel : ObservableObject
         _clock.Tick += (_, _) => Relabel();
         // BeginInvoke queues OnChanged on the UI thread, whatever thread raised Changed, because
         // it sets bound properties.
-        main.S.Queue.Changed += (_, _) =>
+        main.Services.Queue.Changed += (_, _) =>
             System.Windows.Application.Current.Dispatcher.BeginInvoke(OnChanged);
     }
 
@@ -58,7 +58,7 @@ public sealed partial class QueueViewModel : ObservableObject
         Func<string, int, CancellationToken, Task<A2sInfo>>? query = null;
         Func<Selsatro.Launcher.Api.PublicServer, bool> launch;
 
-        if (_main.S.IsDemo)
+        if (_main.Services.IsDemo)
         {
             var started = DateTimeOffset.UtcNow;
             // Reports 16 of 16 players for the first eight seconds after Start, then 15 of 16,
@@ -74,7 +74,7 @@ public sealed partial class QueueViewModel : ObservableObject
             launch = server => _main.StartGame(server, server.Name, announce: false);
         }
 
-        _main.S.Queue.Start(row.Server, launch, query);
+        _main.Services.Queue.Start(row.Server, launch, query);
         _clock.Start();
         // Labels the overlay at once rather than after the first clock tick.
         Relabel();
@@ -83,11 +83,11 @@ public sealed partial class QueueViewModel : ObservableObject
     private void OnChanged()
     {
         // States not listed here only relabel, and the overlay stays open.
-        switch (_main.S.Queue.State)
+        switch (_main.Services.Queue.State)
         {
             case QueueState.Connected:
-                Finish(); _main.S.Ding();
-                _main.S.Balloon?.Invoke(Loc.T("App.Title"), Loc.T("Queue.Freed"));
+                Finish(); _main.Services.Ding();
+                _main.Services.Balloon?.Invoke(Loc.T("App.Title"), Loc.T("Queue.Freed"));
                 _main.Toast(Loc.T("Queue.Freed"), ToastKind.Good);
                 break;
             case QueueState.GaveUp:
@@ -112,12 +112,12 @@ public sealed partial class QueueViewModel : ObservableObject
     }
 
     [RelayCommand]
-    public void Cancel() => _main.S.Queue.Cancel();
+    public void Cancel() => _main.Services.Queue.Cancel();
 
     public void Relabel()
     {
         if (_row is null) return;
-        var q = _main.S.Queue;
+        var q = _main.Services.Queue;
 
         Title = Loc.F("Queue.Title", _row.Name);
         var time = DateTimeOffset.UtcNow - q.StartedAt;

@@ -89,7 +89,7 @@ public sealed partial class ServerDetailViewModel : ObservableObject
 
         // Keep the last frame through a blip — only the very first load blanks the page.
         Loading = _detail is null;
-        var result = await _main.S.Data.ServerAsync(row.Id);
+        var result = await _main.Services.Data.ServerAsync(row.Id);
         Loading = false;
         // Failed is raised only when nothing has ever loaded; a failed refresh keeps the earlier
         // detail visible.
@@ -180,6 +180,6 @@ public sealed partial class ServerDetailViewModel : ObservableObject
     private void OpenOnSite()
     {
         // Nothing opens until a server row has been shown.
-        if (Row is { } r) _main.S.OpenSite($"/servers/{r.Id}");
+        if (Row is { } r) _main.Services.OpenSite($"/servers/{r.Id}");
     }
 }

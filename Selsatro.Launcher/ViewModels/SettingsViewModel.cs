@@ -1,11 +1,11 @@
 /*
- * Backs the settings page, where each setter writes one field into Main.S.Settings through Save
+ * Backs the settings page, where each setter writes one field into Main.Services.Settings through Save
  * and persists it straight away, then applies the change where it can: language and theme through
  * Loc and App, start-up registration through AppServices, and the live tune's volume through
- * Main.S.Mvp. Folder choices are validated with SteamLocator and then re-detected, and four path
+ * Main.Services.Mvp. Folder choices are validated with SteamLocator and then re-detected, and four path
  * properties are re-raised together. The volume slider also re-arms a one-shot timer so that a
  * preview plays only once the user stops moving it. The update check and sign-out commands work
- * through services on Main.S and change Main's state flags.
+ * through services on Main.Services and change Main's state flags.
  */
 using System.Windows;
 using System.Windows.Threading;
@@ -32,9 +32,9 @@ public sealed partial class SettingsViewModel : ObservableObject
     public SettingsViewModel(MainViewModel main)
     {
         _main = main;
-        // Reads the saved folder overrides from Main.S.Settings, so the folder texts are filled
+        // Reads the saved folder overrides from Main.Services.Settings, so the folder texts are filled
         // before the page first binds.
-        _paths = SteamLocator.Detect(Main.S.Settings.SteamFolder, Main.S.Settings.Cs2Folder);
+        _paths = SteamLocator.Detect(Main.Services.Settings.SteamFolder, Main.Services.Settings.Cs2Folder);
         _updateText = "";
     }
 
@@ -79,12 +79,12 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     public bool StartWithWindows
     {
-        get => Main.S.Settings.StartWithWindows;
+        get => Main.Services.Settings.StartWithWindows;
         set
         {
             // In demo mode the system start-up entry is left alone, but the choice is still saved
             // and shown.
-            if (!Main.S.IsDemo) AppServices.StartWithWindows(value);
+            if (!Main.Services.IsDemo) AppServices.StartWithWindows(value);
             Save(s => s with { StartWithWindows = value });
             OnPropertyChanged();
         }
@@ -92,7 +92,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     public bool CloseToTray
     {
-        get => Main.S.Settings.CloseToTray;
+        get => Main.Services.Settings.CloseToTray;
         set
         {
             Save(s => s with { CloseToTray = value });
@@ -117,8 +117,8 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     private void RefreshPaths()
     {
-        // Must run after Save, because detection reads the overrides from Main.S.Settings.
-        _paths = SteamLocator.Detect(Main.S.Settings.SteamFolder, Main.S.Settings.Cs2Folder);
+        // Must run after Save, because detection reads the overrides from Main.Services.Settings.
+        _paths = SteamLocator.Detect(Main.Services.Settings.SteamFolder, Main.Services.Settings.Cs2Folder);
         OnPropertyChanged(nameof(SteamFolderText));
         OnPropertyChanged(nameof(Cs2FolderText));
         OnPropertyChanged(nameof(SteamFolderManual));
@@ -173,39 +173,39 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     public bool Sounds
     {
-        get => Main.S.Settings.Sounds;
+        get => Main.Services.Settings.Sounds;
         set { Save(s => s with { Sounds = value }); OnPropertyChanged(); }
     }
 
     public bool MvpMusic
     {
-        get => Main.S.Settings.MvpMusic;
+        get => Main.Services.Settings.MvpMusic;
         set { Save(s => s with { MvpMusic = value }); OnPropertyChanged(); }
     }
 
     public bool MvpOthers
     {
-        get => Main.S.Settings.MvpOthers;
+        get => Main.Services.Settings.MvpOthers;
         set { Save(s => s with { MvpOthers = value }); OnPropertyChanged(); }
     }
 
     public double MvpVolume
     {
-        get => Main.S.Settings.MvpVolume;
+        get => Main.Services.Settings.MvpVolume;
         set
         {
             // Example: 57.6 rounds to 58, 130 clamps to 100 and -3 to 0. Math.Round rounds halves
             // to even, so 50.5 gives 50. A move that rounds to the stored value returns early and
             // does not re-arm the preview.
             var volume = (int)Math.Clamp(Math.Round(value), 0, 100);
-            if (volume == Main.S.Settings.MvpVolume) return;
+            if (volume == Main.Services.Settings.MvpVolume) return;
 
             Save(s => s with { MvpVolume = volume });
             OnPropertyChanged();
             OnPropertyChanged(nameof(MvpVolumeText));
 
             // Live: if a tune is already playing, the level moves with the slider.
-            Main.S.Mvp?.SetVolume(volume);
+            Main.Services.Mvp?.SetVolume(volume);
 
             // A short tune to hear the level by, played after the user pauses.
             _previewTimer?.Stop();
@@ -217,7 +217,7 @@ public sealed partial class SettingsViewModel : ObservableObject
                 ((DispatcherTimer)sender!).Stop();
                 // Reads the volume at tick time, which is the value from the last movement, and
                 // does not wait for the preview to finish.
-                _ = Main.S.Mvp?.PreviewAsync(Main.S.Settings.MvpVolume);
+                _ = Main.Services.Mvp?.PreviewAsync(Main.Services.Settings.MvpVolume);
             };
             _previewTimer.Start();
         }
@@ -226,14 +226,14 @@ public sealed partial class SettingsViewModel : ObservableObject
     /// <summary>
     /// Formats the stored whole-number volume with group separators, for example 75 becomes "75%".
     /// </summary>
-    public string MvpVolumeText => Loc.N(Main.S.Settings.MvpVolume, "#,0") + "%";
+    public string MvpVolumeText => Loc.N(Main.Services.Settings.MvpVolume, "#,0") + "%";
 
     private void Save(Func<LauncherSettings, LauncherSettings> change)
     {
         // Records are replaced with "with" and not mutated, and every change is written to disk at
         // once.
-        Main.S.Settings = change(Main.S.Settings);
-        Main.S.Save();
+        Main.Services.Settings = change(Main.Services.Settings);
+        Main.Services.Save();
     }
 
     // ══ This app ═════════════════════════════════════════════════════
@@ -248,7 +248,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     [RelayCommand]
     private async Task CheckUpdate()
     {
-        var service = Main.S.Updates;
+        var service = Main.Services.Updates;
         // With no update service the text reads as up to date, and nothing is checked.
         if (service is null) { UpdateText = Loc.T("Update.Latest"); return; } // demo
 
@@ -275,12 +275,12 @@ public sealed partial class SettingsViewModel : ObservableObject
     [RelayCommand]
     private async Task SignOut()
     {
-        if (Main.S.IsDemo) { Main.Toast(Loc.T("Demo.Line"), ToastKind.Info); return; }
+        if (Main.Services.IsDemo) { Main.Toast(Loc.T("Demo.Line"), ToastKind.Info); return; }
 
         // Main.Stop() runs before the sign-out call. The switch to the sign-in screen happens only
         // after SignOutAsync completes, so if it throws, the mode stays as it was.
         Main.Stop();
-        await Main.S.Auth.SignOutAsync();
+        await Main.Services.Auth.SignOutAsync();
         Main.Mode = AppMode.SignIn;
         Main.SignIn.Notice = "";
     }

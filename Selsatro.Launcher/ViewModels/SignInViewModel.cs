@@ -51,7 +51,7 @@ public sealed partial class SignInViewModel : ObservableObject
     [RelayCommand]
     private async Task Start()
     {
-        var auth = _main.S.Auth;
+        var auth = _main.Services.Auth;
         // Without an auth service the command does nothing and leaves the notice as it was.
         if (auth == null) return;
         // A repeated Start cancels the previous attempt's token before replacing it.
@@ -71,7 +71,7 @@ public sealed partial class SignInViewModel : ObservableObject
             // One immediate tick shows the countdown before the first timer interval passes.
             Tick(null, EventArgs.Empty);
             _clock.Start();
-        }, url => AuthService.OpenInBrowser(url, _main.S.Site), _cts.Token);
+        }, url => AuthService.OpenInBrowser(url, _main.Services.Site), _cts.Token);
 
         _clock.Stop();
         Step = SignInStep.Idle;
@@ -88,7 +88,7 @@ public sealed partial class SignInViewModel : ObservableObject
                 // Offline names the API host that couldn't be reached, falling back to the built-in
                 // one; any other result looks up its own text by name.
                 Notice = result == SignInResult.Offline
-                    ? Loc.F("SignIn.Offline", _main.S.Api?.Base.Authority ?? BuildInfo.Api.Authority)
+                    ? Loc.F("SignIn.Offline", _main.Services.Api?.Base.Authority ?? BuildInfo.Api.Authority)
                     : Loc.T($"SignIn.{result}");
                 break;
         }
@@ -106,7 +106,7 @@ public sealed partial class SignInViewModel : ObservableObject
     private void Cancel() => _cts?.Cancel();
 
     [RelayCommand]
-    private void OpenLink() => AuthService.OpenInBrowser(Link, _main.S.Site);
+    private void OpenLink() => AuthService.OpenInBrowser(Link, _main.Services.Site);
 
     [RelayCommand]
     private void CopyLink()

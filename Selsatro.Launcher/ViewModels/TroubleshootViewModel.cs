@@ -95,14 +95,14 @@ public sealed partial class TroubleshootViewModel : ObservableObject
 			line.Relabel();
 			Items.Add(line);
 		});
-		if (_main.S.IsDemo || _main.S.Api is null)
+		if (_main.Services.IsDemo || _main.Services.Api is null)
 			_results = await DemoAsync(Report);
 		else
 		{
-			var api = _main.S.Api;
+			var api = _main.Services.Api;
 			var t = new Troubleshooter(api, async ct =>
-					(await _main.S.Data.ServersAsync(ct)).Value?.Select(s => s.Server).ToList() ?? [],
-				() => _main.S.Presence?.ClockOffset);
+					(await _main.Services.Data.ServersAsync(ct)).Value?.Select(s => s.Server).ToList() ?? [],
+				() => _main.Services.Presence?.ClockOffset);
 			// Keeps the results so that Copy can report on them later.
 			_results = await Task.Run(() => t.RunAsync(Report));
 		}
@@ -151,5 +151,5 @@ public sealed partial class TroubleshootViewModel : ObservableObject
 	}
 
 	[RelayCommand]
-	private void Support() => _main.S.OpenSite("/support");
+	private void Support() => _main.Services.OpenSite("/support");
 }

@@ -63,7 +63,7 @@ namespace Selsatro.Launcher.Views
 
             // Runs before the window is shown, so a valid saved place replaces the default startup
             // location.
-            Restore(vm.S.Settings.WindowBounds);
+            Restore(vm.Services.Settings.WindowBounds);
 
             CommandBindings.Add(new CommandBinding(SystemCommands.CloseWindowCommand, (_, _) => Close()));
             CommandBindings.Add(new CommandBinding(SystemCommands.MinimizeWindowCommand,
@@ -188,12 +188,12 @@ namespace Selsatro.Launcher.Views
                     // RestoreBounds gives the normal-state rectangle even when maximized, so the
                     // size to un-maximize to is kept next to the Maximized flag.
                     var bounds = RestoreBounds;
-                    _vm.S.Settings = _vm.S.Settings with
+                    _vm.Services.Settings = _vm.Services.Settings with
                     {
                         WindowBounds = new WindowBounds(bounds.Left, bounds.Top, bounds.Width, bounds.Height, WindowState == WindowState.Maximized)
                     };
                     // In demo mode Save writes nothing, so placement is not kept there.
-                    _vm.S.Save();
+                    _vm.Services.Save();
                 }
                 _vm.Stop();
             }
