@@ -137,7 +137,7 @@ public sealed class Troubleshooter
         var all = new List<CheckResult>();
         // Every row goes through here, so the returned list and the callback always see the same
         // rows in the same order; an exception thrown by the callback ends the run.
-        void go(CheckResult r)
+        void Add(CheckResult r)
         {
             all.Add(r);
             report(r);
@@ -167,14 +167,14 @@ public sealed class Troubleshooter
             }
         }
 
-        go(new CheckResult("dns", Grading.ByTime(dnsMs, 1000, 3000), dnsMs is { } d ? $"{d:0} ms" : "—"));
+        Add(new CheckResult("dns", Grading.ByTime(dnsMs, 1000, 3000), dnsMs is { } d ? $"{d:0} ms" : "—"));
 
         sw.Restart();
         var health = await api.GetAsync<JsonElement>("/api/health", ct, false);
         // Only an offline result or a 5xx status counts as unreachable; a 4xx still times as a
         // response.
         double? siteMs = !health.Offline && (int)health.Status < 500 ? sw.Elapsed.TotalMilliseconds : null;
-        go(new CheckResult("site", Grading.ByTime(siteMs, 1000, 3000), siteMs is { } s ? $"{s:0} ms" : "—"));
+        Add(new CheckResult("site", Grading.ByTime(siteMs, 1000, 3000), siteMs is { } s ? $"{s:0} ms" : "—"));
 
         // When the site check fails the server list is never fetched, so the servers row below is
         // Skipped and so is the line test.
@@ -191,7 +191,7 @@ public sealed class Troubleshooter
             for (var attempt = 0; attempt < 3 && ms is null; attempt++)
                 ms = (await Query(host, port, ct))?.RoundTripMs;
 
-            go(new CheckResult("server:" + server.Name, Grading.Server(ms), ms is { } m ? $"{m:0} ms" : "—"));
+            Add(new CheckResult("server:" + server.Name, Grading.Server(ms), ms is { } m ? $"{m:0} ms" : "—"));
             // The strict comparison keeps the first server on a tie. Replies of 40 ms and then 35
             // ms pick the second server.
             if (ms is { } v && v < best.Ms)
@@ -200,7 +200,7 @@ public sealed class Troubleshooter
 
         if (list.Count == 0)
         {
-            go(new CheckResult("servers", CheckGrade.Skipped, "—"));
+            Add(new CheckResult("servers", CheckGrade.Skipped, "—"));
         }
 
         if (best.Server?.Endpoint is { } bestEp)
@@ -217,18 +217,18 @@ public sealed class Troubleshooter
 
             var stats = PingStats.From(samples);
             // A missing jitter or median prints as 0.
-            go(new CheckResult("line", Grading.Line(stats),
+            Add(new CheckResult("line", Grading.Line(stats),
                 $"loss {stats.LossPercent:0.#}% · jitter {stats.Jitter ?? 0:0.#} ms · {stats.Median ?? 0:0} ms"));
         }
         else
         {
-            go(new CheckResult("line", CheckGrade.Skipped, "—"));
+            Add(new CheckResult("line", CheckGrade.Skipped, "—"));
         }
 
         var steam = await SteamReachMs(ct);
         // The HttpClient gives up after 3 seconds and that yields null, so a reply slower than
         // 3000 ms always grades Fail. No figure is shown for this row.
-        go(new CheckResult("steam", Grading.ByTime(steam, 1500, 3000), ""));
+        Add(new CheckResult("steam", Grading.ByTime(steam, 1500, 3000), ""));
 
         var readiness = SteamGame.Readiness();
         // Only NoSteam and NoCs2 get their own codes; every other non-Ready state shares the plain
@@ -239,12 +239,12 @@ public sealed class Troubleshooter
             GameReadiness.NoCs2 => "game:no_cs2",
             _ => "game"
         };
-        go(new CheckResult(gameCode, Grading.Game(readiness), ""));
+        Add(new CheckResult(gameCode, Grading.Game(readiness), ""));
 
         var clockOffset = knownClockOffset();
         // The format always carries a sign except at zero. An offset of 90.4 s prints as +90 s and
         // grades Pass, since 1.5 minutes is under 2.
-        go(new CheckResult("clock", Grading.Clock(clockOffset),
+        Add(new CheckResult("clock", Grading.Clock(clockOffset),
             clockOffset is { } o ? $"{Math.Round(o.TotalSeconds):+0;-0;0} s" : "—"));
 
         return all;
